@@ -1,0 +1,10 @@
+using Entidades;
+
+namespace Servicios.ViewModels
+{
+    public class ModalMailVM
+    {
+        public string Title { get; set; }
+        public string Content { get; set; }
+    }
+}
