@@ -483,7 +483,7 @@ namespace Servicios
                 Recibo nuevoRecibo = null;
                 switch (socio.MedioDePago)
                 {
-                    case FormaDePago.RedPagos:
+                    case MediosDePago.RedPagos:
                         {
                             nuevoRecibo = new RedPagos()
                             {
@@ -498,7 +498,7 @@ namespace Servicios
                                 FormaDePago = recibo.FormaDePago
                             }; break;
                         };
-                    case FormaDePago.OCA:
+                    case MediosDePago.OCA:
                         {
                             nuevoRecibo = new OCA()
                             {
@@ -513,7 +513,7 @@ namespace Servicios
                                 FormaDePago = recibo.FormaDePago
                             }; break;
                         };
-                    case FormaDePago.Visa:
+                    case MediosDePago.Visa:
                         {
                             nuevoRecibo = new Visa()
                             {

@@ -1,6 +1,5 @@
 using Entidades;
 using NLog;
-using Servicios.Utility;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -16,6 +15,7 @@ namespace Servicios
         public AccesoServices()
         {
             db = new ApplicationDbContext();
+            _rewardsServices = new RewardsServices();
         }
 
         public IEnumerable<Acceso> Todos()

@@ -12,7 +12,7 @@ namespace Servicios
 {
     public static class ExcelExporter
     {
-        public static byte[] ExcelExport(string sheetName, IEnumerable<object> data, string[] headers, int tamaño, bool usarEstilos)
+        public static byte[] ExcelExport(string sheetName, IEnumerable<object> data, string[] headers, int tamaño = 0, bool usarEstilos = false)
         {
             var package = new ExcelPackage();
             var worksheet = package.Workbook.Worksheets.Add(sheetName);

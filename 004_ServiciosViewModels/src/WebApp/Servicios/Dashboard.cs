@@ -37,7 +37,7 @@ namespace Servicios
                 Nombre = g.Nombre + " " + g.Apellido,
                 NroSocio = g.NroSocio
             }).ToList();
-            var votantesActivosSinInfoDePago = votantesActivos.Where(y => y.Categoria.Paga && (y.FormaDePago == FormaPago.individual || y.MedioDePago == MedioPago.Indefinido)).Select(g => new SocioDashboard
+            var votantesActivosSinInfoDePago = votantesActivos.Where(y => y.Categoria.Paga && (y.FormaDePago == FormaDePago.individual || y.MedioDePago == MediosDePago.Indefinido)).Select(g => new SocioDashboard
             {
                 SocioId = g.SocioID,
                 Ci = g.Ci,
@@ -130,10 +130,10 @@ namespace Servicios
         {
             List<List<Object>> grafica = new List<List<Object>>();
             grafica.Add(new List<object>() { "Medio de Pago", "Socios" });
-            grafica.Add(new List<Object>() { "Red Pagos", db.Socios.Count(x => x.Activo && x.MedioDePago == MedioPago.PagoRed && x.migradoDelSistemaViejo == false) });
-            grafica.Add(new List<Object>() { "Red Pagos/Cobrador", db.Socios.Count(x => x.Activo && x.MedioDePago == MedioPago.PagoRed && x.migradoDelSistemaViejo == true) });
-            grafica.Add(new List<Object>() { "Visa", db.Socios.Count(x => x.Activo && x.MedioDePago == MedioPago.Visa) });
-            grafica.Add(new List<Object>() { "Oca", db.Socios.Count(x => x.Activo && x.MedioDePago == MedioPago.OCA) });
+            grafica.Add(new List<Object>() { "Red Pagos", db.Socios.Count(x => x.Activo && x.MedioDePago == MediosDePago.PagoRed && x.migradoDelSistemaViejo == false) });
+            grafica.Add(new List<Object>() { "Red Pagos/Cobrador", db.Socios.Count(x => x.Activo && x.MedioDePago == MediosDePago.PagoRed && x.migradoDelSistemaViejo == true) });
+            grafica.Add(new List<Object>() { "Visa", db.Socios.Count(x => x.Activo && x.MedioDePago == MediosDePago.Visa) });
+            grafica.Add(new List<Object>() { "Oca", db.Socios.Count(x => x.Activo && x.MedioDePago == MediosDePago.OCA) });
             return grafica;
         }
 

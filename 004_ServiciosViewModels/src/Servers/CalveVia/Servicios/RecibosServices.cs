@@ -829,7 +829,7 @@ namespace Servicios
                             }
                             if (socio.Interior)
                             {
-                                cuota *= (parametros.PorcentajeCuotaSocioInterior / 100);
+                                cuota *= (parametros.PorcentajeCuotaSocioInterior / 100.0);
                             }
                             EstadoRecibo estado;
                             if (socio.SaldoSocio >= cuota)
@@ -946,9 +946,9 @@ namespace Servicios
                     };
                     SociosServices.DarDeBajaSocio(bsVM, "Proceso de inactivación mensual");
                 }
-                foreach (var recibo in recibosAMarcarCobrados)
+                foreach (var reciboCobrado in recibosAMarcarCobrados)
                 {
-                    _rewardsServices.CrearPagoCuota(recibo, userName);
+                    _rewardsServices.CrearPagoCuota(reciboCobrado, userName);
                 }
 
                 parametros.SociosInactivadosEsteMes = sociosInactivar.Count();
@@ -1452,7 +1452,7 @@ namespace Servicios
                 }
                 if (socio.Interior)
                 {
-                    cuota *= (parametros.PorcentajeCuotaSocioInterior / 100);
+                    cuota *= (parametros.PorcentajeCuotaSocioInterior / 100.0);
                 }
 
                 Recibo recibo;
@@ -1544,7 +1544,7 @@ namespace Servicios
                 }
                 if (socio.Interior)
                 {
-                    cuota *= (parametros.PorcentajeCuotaSocioInterior / 100);
+                    cuota *= (parametros.PorcentajeCuotaSocioInterior / 100.0);
                 }
 
                 Recibo recibo;
@@ -1711,7 +1711,7 @@ namespace Servicios
                     }
                     if (socio.Interior)
                     {
-                        cuota *= (parametros.PorcentajeCuotaSocioInterior / 100);
+                        cuota *= (parametros.PorcentajeCuotaSocioInterior / 100.0);
                     }
 
                     Recibo recibo2;
