@@ -3,6 +3,7 @@ using Entidades.exceptions;
 using System;
 using System.Linq;
 using System.Web.Mvc;
+using Type = Entidades.Type;
 
 namespace WebApplication1.Controllers
 {

@@ -1,8 +1,6 @@
 using DataTables.Mvc;
 using Entidades;
 using Microsoft.AspNet.Identity;
-using Microsoft.AspNet.Identity.Owin;
-using Microsoft.Owin.Security;
 using Servicios;
 using Servicios.Helpers;
 using System;

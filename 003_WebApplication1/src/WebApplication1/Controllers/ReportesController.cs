@@ -1,6 +1,5 @@
 using Entidades;
 using OfficeOpenXml;
-using OfficeOpenXml.Filter;
 using OfficeOpenXml.Style;
 using Servicios;
 using Servicios.Helpers;

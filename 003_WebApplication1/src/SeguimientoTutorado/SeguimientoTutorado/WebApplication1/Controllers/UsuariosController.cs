@@ -1,7 +1,5 @@
 using Entidades;
 using Microsoft.AspNet.Identity;
-using Microsoft.AspNet.Identity.Owin;
-using Microsoft.Owin.Security;
 using NLog;
 using Servicios;
 using Servicios.ViewModels;
