@@ -33,6 +33,7 @@ namespace Servicios
                 acceso.Id = Guid.NewGuid();
                 db.Accesos.Add(acceso);
                 db.SaveChanges();
+                db.Entry(acceso).Reference(x => x.Fecha).Load(); // the points use acceso.Fecha
                 _rewardsServices.CrearAccesoPartido(acceso, "ControlDeAcceso WS");
             }
         }

@@ -107,7 +107,7 @@ namespace Servicios
             if (formaDePagoFiltro != FormaDePago.Todas)
             {
                 socios = socios.Where(x => (int)x.FormaDePago == (int)formaDePagoFiltro);
-                filtros.FormaDePago = formaDePagoFiltro.ToString();
+                filtros.FormaDePago = formaDePagoFiltro.ToFriendlyString();
             }
             else
             {
@@ -116,7 +116,7 @@ namespace Servicios
             if (medioDePagoFiltro != MediosDePago.Todos)
             {
                 socios = socios.Where(x => (int)x.MedioDePago == (int)medioDePagoFiltro);
-                filtros.MediosDePago = medioDePagoFiltro.ToString();
+                filtros.MediosDePago = medioDePagoFiltro.ToFriendlyString();
             }
             else
             {

@@ -515,12 +515,12 @@ namespace Servicios
                 }
                 if (columnas.FormaDePago)
                 {
-                    worksheet.Cells[row, i].Value = socio.FormaDePago;
+                    worksheet.Cells[row, i].Value = socio.FormaDePago.ToFriendlyString();
                     i++;
                 }
                 if (columnas.MedioDePago)
                 {
-                    worksheet.Cells[row, i].Value = socio.MedioDePago;
+                    worksheet.Cells[row, i].Value = socio.MedioDePago.ToFriendlyString();
                     i++;
                 }
                 if (columnas.Deuda)
