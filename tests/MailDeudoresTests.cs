@@ -25,7 +25,7 @@ namespace Tests
             Assert.Equal(0, new MailDeudoresServices().CreateDefinition(Definicion(10, 30)));
 
             Assert.Equal(codigo, new MailDeudoresServices().CreateDefinition(Definicion(min, max)));
-            Assert.Equal(codigo == 0 ? 2 : 1, new MailDeudoresServices().GetAllDefinitions().Count);
+            Assert.Equal(codigo == 0 ? 3 : 2, new MailDeudoresServices().GetAllDefinitions().Count);
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace Tests
                 Cuerpo = new Body { Begin = "Tiene cuotas impagas", IncluirRecibos = MailDeudoresIncluirRecibos.PENDIENTES, End = "Saludos" }
             };
             Assert.Equal(0, new MailDeudoresServices().CreateDefinition(vm));
-            var id = new MailDeudoresServices().GetAllDefinitions().Single().Id;
+            var id = new MailDeudoresServices().GetAllDefinitions().Single(x => x.DiasMinimo == 30).Id;
 
             var leido = new MailDeudoresServices().GetDefinitionVm(id);
             Assert.Equal(new[] { "30", "60", "Deuda con el club", "Estimado", "Saludos" }, new[] { leido.DiasMinimo, leido.DiasMaximo, leido.Asunto, leido.Cabezal.Prefix, leido.Cuerpo.End });
@@ -100,7 +100,7 @@ namespace Tests
             Assert.Empty(new MailDeudoresServices().GetAll(id)); // cambiaron los días: se borran los mails generados
 
             new MailDeudoresServices().DeleteDefinition(id);
-            Assert.Empty(new MailDeudoresServices().GetAllDefinitions());
+            Assert.Single(new MailDeudoresServices().GetAllDefinitions());
         }
 
         [Fact]

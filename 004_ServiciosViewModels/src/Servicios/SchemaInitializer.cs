@@ -11,7 +11,7 @@ namespace Servicios
 {
     /// <summary>
     /// Crea la base (schema.sql) la primera vez que se usa y la siembra: parámetros, categorías básicas,
-    /// un canal de ingreso, los roles y el primer usuario Master (MasterEmail / MasterPassword de la configuración).
+    /// un canal de ingreso, una definición de mails a deudores, los roles y el primer usuario Master (MasterEmail / MasterPassword de la configuración).
     /// </summary>
     public class SchemaInitializer : IDatabaseInitializer<ApplicationDbContext>
     {
@@ -57,6 +57,18 @@ namespace Servicios
             Categoria("00000000-0000-0000-0000-00000000000a", "Presidente honorario con pago", 250, context);
 
             context.CanalDeIngresoes.Add(new CanalDeIngreso { Id = Guid.Parse("00000000-0000-0000-0000-000000000101"), Nombre = "Sede" });
+
+            // the debt mails of the socios one to two years behind (the menu's "Mails deudores" opens this one)
+            context.DefinicionesMailDeudores.Add(new DefinicionMailDeudores
+            {
+                Id = Guid.Parse("00000000-0000-0000-0000-000000000201"),
+                DiasMinimo = 365,
+                DiasMaximo = 730,
+                Asunto = "Cuotas pendientes",
+                Cabezal = new Header { Prefix = "Estimado/a", IncluirNombre = MailDeudoresIncluirNombre.NOMBRE_Y_APELLIDO, Subfix = ":" },
+                Cuerpo = new Body { Begin = "Le recordamos que tiene cuotas pendientes con el club:", IncluirRecibos = MailDeudoresIncluirRecibos.PENDIENTES, End = "Le pedimos que regularice su situación." },
+                Firma = "Tesorería del club"
+            });
 
             foreach (var rol in Roles)
                 context.Roles.Add(new IdentityRole(rol));

@@ -56,7 +56,7 @@ namespace Servicios
 
             MailMessage correo = new MailMessage();
             correo.To.Add(emailSocio);
-            correo.IsBodyHtml = false;
+            correo.IsBodyHtml = true;
             correo.Subject = subject;
             correo.SubjectEncoding = Encoding.UTF8;
             correo.Body = content;
