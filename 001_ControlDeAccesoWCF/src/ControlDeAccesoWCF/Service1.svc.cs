@@ -216,7 +216,7 @@ namespace ControlDeAccesoWCF
                     foreach (var acceso in accesos)
                     {
                         bool existeAcceso = context.AccesosAuf.Any(x => x.Cedula == acceso.Cedula &&
-                            x.FechaId == fechaId);
+                            x.FechaId == fechaId) || context.AccesosAuf.Local.Any(x => x.Cedula == acceso.Cedula);
 
                         if (!existeAcceso)
                         {
@@ -224,6 +224,7 @@ namespace ControlDeAccesoWCF
                             {
                                 Id = Guid.NewGuid(),
                                 Cedula = acceso.Cedula,
+                                Nombre = acceso.Nombre,
                                 FechaId = fechaId,
                                 FehcaAcceso = acceso.FechaDeAcceso,
                                 Acceso = acceso.AccesoResult,
@@ -251,7 +252,7 @@ namespace ControlDeAccesoWCF
         {
             var recibo = recibos
                 .Where(r => r.Estado == global::Entidades.EstadoRecibo.Pagado)
-                .OrderBy(x => x.FechaGenerado)
+                .OrderByDescending(x => x.FechaGenerado)
                 .FirstOrDefault();
 
             if (socio.Excluido)
@@ -330,7 +331,7 @@ namespace ControlDeAccesoWCF
 
         private string ObtnerCategoriaCarnet(CA_AccesoAuf acceso)
         {
-            string path = HostingEnvironment.MapPath(ConfigurationManager.AppSettings["CategoriasCsvFilePath"]);
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["CategoriasCsvFilePath"]);
             var lineas = File.ReadLines(path).Select(x => x.Split(';')[1].ToLower());
 
             string cargo = ObtnerCargo(acceso).ToLower();
@@ -348,7 +349,7 @@ namespace ControlDeAccesoWCF
 
         private string ObtnerCargo(CA_AccesoAuf acceso)
         {
-            string path = HostingEnvironment.MapPath(ConfigurationManager.AppSettings["CargosCsvFilePath"]);
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["CargosCsvFilePath"]);
             var lineas = File.ReadLines(path).Select(x => x.Split(';')[1].ToLower());
             string result = lineas
                 .Where(x => acceso.Carne.ToLower().Contains(x))
@@ -360,7 +361,7 @@ namespace ControlDeAccesoWCF
 
         private string ObtenerEquipo(CA_AccesoAuf acceso)
         {
-            string path = HostingEnvironment.MapPath(ConfigurationManager.AppSettings["ClubesCsvFilePath"]);
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ClubesCsvFilePath"]);
             var lineas = File.ReadLines(path).Select(x => x.Split(';')[1]);
             string result = lineas
                 .FirstOrDefault(x => acceso.Carne.Contains(x));
