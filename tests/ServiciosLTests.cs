@@ -93,6 +93,13 @@ namespace Tests
             Assert.Equal(2, modal.Content.Split(new[] { ">300<" }, StringSplitOptions.None).Length - 1); // los dos recibos pendientes del socio de ejemplo
             Assert.Contains("<p style='margin: 0'>Club</p>", modal.Content);
 
+            using (var smtp = new ServidorSmtp())
+            {
+                Assert.Equal(1, new MailDeudoresServices().EnviarDummy(id, "no es un mail"));
+                Assert.Equal(0, new MailDeudoresServices().EnviarDummy(id, "prueba@club.test"));
+                Assert.Contains("To: prueba@club.test", smtp.Mensajes.Single());
+            }
+
             leido.DiasMaximo = "90";
             leido.Asunto = "Otra";
             Assert.Equal(0, new MailDeudoresServices().EditDefinition(leido));

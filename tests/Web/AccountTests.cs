@@ -1,5 +1,13 @@
+using System;
 using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Principal;
+using System.Web;
 using System.Web.Mvc;
+using System.Web.Security;
+using WebApplication1;
 using Tests.Web;
 using WebApplication1.Controllers;
 using WebApplication1.Models;
@@ -22,6 +30,59 @@ namespace Tests
             var suspendido = (ViewResult)ControllerHarness.Create(new AccountController(), user: null, role: null)
                 .Login(new LoginViewModel { Email = "master@club.test", Password = "Master123!" });
             Assert.Contains("suspendido", suspendido.ViewData.ModelState[""].Errors[0].ErrorMessage);
+        }
+
+        private class Autorizar : AuthorizeAttribute
+        {
+            public bool Decide(HttpContextBase http) => AuthorizeCore(http);
+        }
+
+        // [Authorize(Roles = ...)] of a SociosController action for the principal Global.asax gives the signed-in user.
+        private static bool Autorizado(IPrincipal usuario, string accion)
+        {
+            var c = ControllerHarness.Create(new SociosController(), method: "GET");
+            c.HttpContext.User = usuario;
+            var roles = new ReflectedControllerDescriptor(typeof(SociosController)).FindAction(c.ControllerContext, accion)
+                .GetCustomAttributes(typeof(AuthorizeAttribute), true).Cast<AuthorizeAttribute>().Single().Roles;
+            return new Autorizar { Roles = roles }.Decide(c.HttpContext);
+        }
+
+        // Runs Global.asax's Application_PostAuthenticateRequest for a signed-in (forms) user. Building System.Web's HttpRequest
+        // swaps Mono's configuration system for the web one (no App.config settings afterwards): it is put back when done.
+        private static IPrincipal UsuarioDeGlobalAsax(string email)
+        {
+            var campo = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var configuracion = campo.GetValue(null);
+            try
+            {
+                var http = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()));
+                http.User = new GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket(email, false, 30)), new string[0]);
+                var app = new MvcApplication();
+                foreach (var f in typeof(HttpApplication).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(HttpContext)))
+                    f.SetValue(app, http);
+                campo.SetValue(null, configuracion);
+                typeof(MvcApplication).GetMethod("Application_PostAuthenticateRequest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
+                return http.User;
+            }
+            finally
+            {
+                campo.SetValue(null, configuracion);
+            }
+        }
+
+        [Fact]
+        public void RolesDeAuthorize_LosDecideElRolDelUsuario()
+        {
+            Datos.Cambiar(db => db.Users.Single(u => u.Email == "master@club.test").Rol = "Auxiliar");
+            var auxiliar = UsuarioDeGlobalAsax("master@club.test");
+            Assert.True(auxiliar.IsInRole("Auxiliar"));
+            Assert.True(Autorizado(auxiliar, "Create"));
+            Assert.False(Autorizado(auxiliar, "SaldoSocio"));
+
+            Datos.Cambiar(db => db.Users.Single(u => u.Email == "master@club.test").Rol = "Contador");
+            var contador = UsuarioDeGlobalAsax("master@club.test");
+            Assert.True(Autorizado(contador, "SaldoSocio"));
+            Assert.False(Autorizado(contador, "EditAdmin"));
         }
     }
 }

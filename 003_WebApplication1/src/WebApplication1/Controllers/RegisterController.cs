@@ -97,7 +97,7 @@ namespace WebApplication1.Controllers
                 {
                     ContentType = "image/jpeg",
                     Extension = ".jpg",
-                    Nombre = preSocio.Id.ToString(),
+                    Nombre = preSocio.Id.ToString() + ".jpg",
                 }
             };
 
