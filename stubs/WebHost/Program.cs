@@ -7,22 +7,31 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Runtime.Remoting;
 using System.Threading;
 using System.Web.Hosting;
 
 namespace WebHost
 {
-    /// <summary>One application domain made by CreateApplicationHost. Retired: gets no new requests; Dead: unloaded.</summary>
-    sealed class Generation { public Host Host; public volatile bool Retired, Dead; }
-
-    /// <summary>Called from inside the application domain when it unloads (bin/ or Web.config changed).</summary>
-    public sealed class UnloadNotifier : MarshalByRefObject
+    /// <summary>One application domain made by CreateApplicationHost. Mono 6.8 can abort the whole process when a
+    /// domain unloads while a thread is inside a call into it, so calls go through a gate in native memory that the
+    /// domain closes (Host's DomainUnload handler) before it goes: [0] state 0 open, 1 closing, 2 gone; [1] callers.</summary>
+    sealed unsafe class Generation
     {
-        readonly Generation gen;
-        internal UnloadNotifier(Generation g) { gen = g; }
-        public override object InitializeLifetimeService() { return null; }
-        public void Unloading() { ThreadPool.QueueUserWorkItem(_ => Program.Bury(gen)); }
+        public Host Host;
+        public readonly int* Gate = (int*)Marshal.AllocHGlobal(8);
+        public volatile bool Retired, Dead;
+        public Generation() { Gate[0] = Gate[1] = 0; }
+        public bool Enter()
+        {
+            Interlocked.Increment(ref Gate[1]);
+            if (Volatile.Read(ref Gate[0]) == 0) return true;
+            Interlocked.Decrement(ref Gate[1]);
+            return false;
+        }
+        public void Exit() { Interlocked.Decrement(ref Gate[1]); }
+        public int State { get { return Volatile.Read(ref Gate[0]); } }
     }
 
     static class Program
@@ -32,7 +41,8 @@ namespace WebHost
         static Generation current;
         static readonly List<Generation> living = new List<Generation>();
         internal static readonly ConcurrentDictionary<ResponseSink, bool> Pending = new ConcurrentDictionary<ResponseSink, bool>();
-        static Timer watchdog;
+
+        [DllImport("libc")] static extern int execv(string path, string[] argv);
 
         static int Main(string[] args)
         {
@@ -42,41 +52,34 @@ namespace WebHost
                 Console.Error.WriteLine("usage: mono WebHost.exe <appPhysicalDir> <port>");
                 return 2;
             }
+            // with Mono's shared generic code, the first WCF request in a domain made after one that used WCF was
+            // unloaded crashes the process (SIGSEGV in a delegate BeginInvoke): start again without it (same process)
+            if (!File.ReadAllText("/proc/self/cmdline").Contains("gshared") && !(Environment.GetEnvironmentVariable("MONO_ENV_OPTIONS") ?? "").Contains("gshared"))
+                execv("/proc/self/exe", new[] { "mono", "-O=-gshared", typeof(Program).Assembly.Location, args[0], args[1], null });
             appDir = Path.GetFullPath(args[0]).TrimEnd(Path.DirectorySeparatorChar);
-            CopyHostAssembly();
-            int workers, io;
-            ThreadPool.GetMinThreads(out workers, out io);
-            ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(io, 32));
+            // the new AppDomain loads this assembly from the app's bin/; any change there restarts the app
+            string self = typeof(Program).Assembly.Location, bin = Path.Combine(appDir, "bin");
+            string copy = Path.Combine(Directory.CreateDirectory(bin).FullName, Path.GetFileName(self));
+            if (!File.Exists(copy) || !File.ReadAllBytes(copy).SequenceEqual(File.ReadAllBytes(self))) File.Copy(self, copy, true);
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
             try { CurrentGeneration(); } // start the application domain now rather than on the first request
             catch (Exception e) { Console.Error.WriteLine("WebHost: cannot create the application host: " + e); }
-            if (Environment.GetEnvironmentVariable("WH_NODOG") == null) watchdog = new Timer(_ => CheckHosts(), null, 2000, 2000);
+            Start(Watch);
             Console.WriteLine("Listening on http://127.0.0.1:" + port + "/ serving " + appDir);
             Console.Out.Flush();
             while (true)
             {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); }
-                catch (Exception e) { Console.Error.WriteLine("WebHost: " + e.Message); Thread.Sleep(50); continue; }
-                ThreadPool.QueueUserWorkItem(Accept, ctx);
+                try { var ctx = listener.GetContext(); Start(() => Accept(ctx)); }
+                catch (Exception e) { Console.Error.WriteLine("WebHost: " + e.Message); Thread.Sleep(50); }
             }
         }
 
-        /// <summary>The new AppDomain loads this assembly from the app's bin/; rewrite it only when the bytes differ,
-        /// since any change in bin/ restarts the application.</summary>
-        static void CopyHostAssembly()
-        {
-            string self = typeof(Program).Assembly.Location;
-            string bin = Path.Combine(appDir, "bin");
-            Directory.CreateDirectory(bin);
-            string target = Path.Combine(bin, Path.GetFileName(self));
-            byte[] bytes = File.ReadAllBytes(self);
-            if (!File.Exists(target) || !File.ReadAllBytes(target).SequenceEqual(bytes))
-                File.WriteAllBytes(target, bytes);
-        }
+        /// <summary>Requests get threads of their own: pool threads that ran code of an unloading domain can carry
+        /// its thread abort into the next work item.</summary>
+        internal static void Start(ThreadStart work) { new Thread(work) { IsBackground = true }.Start(); }
 
         static Generation CurrentGeneration()
         {
@@ -84,7 +87,11 @@ namespace WebHost
             {
                 if (current != null && !current.Retired) return current;
                 var g = new Generation { Host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", appDir) };
-                if (Environment.GetEnvironmentVariable("WH_NOWATCH") == null) g.Host.Watch(new UnloadNotifier(g));
+                // the first sink unmarshalled in a domain loads its type: concurrent first calls can fail with TypeLoadException
+                unsafe { g.Host.Init((long)g.Gate, new ResponseSink(null, null)); }
+                // CreateApplicationHost empties $TMPDIR/<user>-temp-aspnet-0 unless this is set: only the first may,
+                // later ones would delete assemblies that the domain still draining its requests uses
+                Environment.SetEnvironmentVariable("MONO_ASPNET_NODELETE", "1");
                 living.Add(g);
                 return current = g;
             }
@@ -92,75 +99,56 @@ namespace WebHost
 
         internal static void Retire(Generation g)
         {
+            if (g == null) return;
             g.Retired = true;
             lock (hostLock) if (current == g) current = null;
         }
 
-        /// <summary>The domain is gone: requests that got no answer from it are sent again, started ones are cut.</summary>
-        internal static void Bury(Generation g)
+        /// <summary>Once a domain is gone, the requests it did not answer are sent again and the ones it had
+        /// started are cut.</summary>
+        static void Watch()
         {
-            if (g.Dead) return;
-            g.Dead = true;
-            Retire(g);
-            lock (hostLock) living.Remove(g);
-            foreach (var s in Pending.Keys)
-                if (s.Release(g)) ThreadPool.QueueUserWorkItem(_ => Dispatch(s));
-                else if (s.Gen == g) s.Finish(false);
-        }
-
-        static void CheckHosts()
-        {
-            Generation[] gens;
-            lock (hostLock) gens = living.ToArray();
-            foreach (var g in gens)
+            while (true)
             {
-                try { if (g.Host.IsUnloading()) Retire(g); }
-                catch (Exception) { Bury(g); }
+                Thread.Sleep(100);
+                Generation[] gens;
+                lock (hostLock) gens = living.ToArray();
+                foreach (var g in gens)
+                {
+                    if (g.State == 0 && !g.Dead) continue;
+                    Retire(g);
+                    if (g.State != 2 && !g.Dead) continue;
+                    lock (hostLock) living.Remove(g);
+                    foreach (var s in Pending.Keys)
+                        if (s.Release(g)) Start(() => Dispatch(s));
+                        else if (s.Gen == g) s.Finish(false);
+                }
             }
         }
 
-        static void Accept(object state)
+        static void Accept(HttpListenerContext ctx)
         {
-            var ctx = (HttpListenerContext)state;
             try
             {
                 var rq = ctx.Request;
                 var body = new MemoryStream();
                 if (rq.HasEntityBody) rq.InputStream.CopyTo(body); // chunked bodies too: read all, then Content-Length
-                var names = new List<string>();
-                var values = new List<string>();
+                var headers = new List<string>();
                 foreach (string name in rq.Headers.AllKeys)
-                {
-                    if (name.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase) ||
-                        name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) continue;
-                    names.Add(name);
-                    values.Add(string.Join(name.Equals("Cookie", StringComparison.OrdinalIgnoreCase) ? "; " : ", ",
-                        rq.Headers.GetValues(name) ?? new string[0]));
-                }
-                if (rq.HasEntityBody || body.Length > 0 || rq.Headers["Content-Length"] != null)
-                {
-                    names.Add("Content-Length");
-                    values.Add(body.Length.ToString());
-                }
-                string raw = rq.RawUrl;
-                if (!raw.StartsWith("/")) raw = rq.Url.PathAndQuery; // absolute-form request target
+                    if (!name.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase) && !name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
+                        headers.AddRange(new[] { name, string.Join(name.Equals("Cookie", StringComparison.OrdinalIgnoreCase) ? "; " : ", ", rq.Headers.GetValues(name)) });
+                if (rq.HasEntityBody || rq.Headers["Content-Length"] != null)
+                    headers.AddRange(new[] { "Content-Length", body.Length.ToString() });
+                string raw = rq.RawUrl.StartsWith("/") ? rq.RawUrl : rq.Url.PathAndQuery; // absolute-form target
                 int q = raw.IndexOf('?');
-                var data = new RequestData
+                var sink = new ResponseSink(ctx, new RequestData
                 {
-                    Verb = rq.HttpMethod,
-                    RawUrl = raw,
-                    Path = Uri.UnescapeDataString(q < 0 ? raw : raw.Substring(0, q)),
-                    Query = q < 0 ? "" : raw.Substring(q + 1),
-                    Protocol = "HTTP/" + rq.ProtocolVersion.Major + "." + rq.ProtocolVersion.Minor,
-                    HeaderNames = names.ToArray(),
-                    HeaderValues = values.ToArray(),
-                    Body = body.ToArray(),
-                    RemoteAddress = rq.RemoteEndPoint.Address.ToString(),
-                    RemotePort = rq.RemoteEndPoint.Port,
-                    LocalAddress = rq.LocalEndPoint.Address.ToString(),
-                    LocalPort = rq.LocalEndPoint.Port,
-                };
-                var sink = new ResponseSink(ctx, data);
+                    Verb = rq.HttpMethod, RawUrl = raw, Protocol = "HTTP/" + rq.ProtocolVersion.ToString(2),
+                    Path = Uri.UnescapeDataString(q < 0 ? raw : raw.Substring(0, q)), Query = q < 0 ? "" : raw.Substring(q + 1),
+                    Headers = headers.ToArray(), Body = body.ToArray(),
+                    RemoteAddress = rq.RemoteEndPoint.Address.ToString(), RemotePort = rq.RemoteEndPoint.Port,
+                    LocalAddress = rq.LocalEndPoint.Address.ToString(), LocalPort = rq.LocalEndPoint.Port,
+                });
                 Pending[sink] = true;
                 Dispatch(sink);
             }
@@ -171,11 +159,11 @@ namespace WebHost
             }
         }
 
-        /// <summary>Hands the request to the current application domain; if that domain is unloading or gone,
-        /// makes a new host and sends the request again.</summary>
+        /// <summary>Hands the request to the current domain; when that one is unloading (bin/ or Web.config changed),
+        /// a new host is made and the request is sent there.</summary>
         internal static void Dispatch(ResponseSink s)
         {
-            for (int attempt = 0; attempt < 5; attempt++)
+            for (int attempt = 0; attempt < 10; attempt++)
             {
                 Generation g = null;
                 try
@@ -183,25 +171,19 @@ namespace WebHost
                     g = CurrentGeneration();
                     int token = s.Assign(g);
                     if (token < 0) return;
-                    if (g.Host.Process(s.Request, s, token)) return;
-                    Retire(g); // domain is unloading: it would drop the request
+                    if (g.Enter())
+                        try { if (g.Host.Process(s.Request, s, token)) return; }
+                        finally { g.Exit(); }
                 }
                 catch (Exception e)
                 {
-                    // an unloading domain aborts threads that were inside it, also after they came back out
-                    bool retry = e is ThreadAbortException || e is AppDomainUnloadedException;
                     if (e is ThreadAbortException) Thread.ResetAbort();
-                    if (g != null)
-                        try { if (g.Host.IsUnloading()) { retry = true; Retire(g); } }
-                        catch (Exception) { retry = true; Bury(g); }
-                    if (!retry)
-                    {
-                        Console.Error.WriteLine("WebHost: " + e);
-                        s.Finish(false, 500);
-                        return;
-                    }
+                    Console.Error.WriteLine("WebHost: " + e);
+                    if (e is AppDomainUnloadedException && g != null) g.Dead = true;
+                    else if (g != null && g.Enter()) try { g.Host.Unload(); } catch (Exception) { } finally { g.Exit(); }
                 }
-                if (!s.Release(g)) return; // answered already, or Bury sent it again
+                Retire(g);
+                if (!s.Release(g)) return; // answered already, or sent again by Watch
             }
             s.Finish(false, 503);
         }
@@ -219,70 +201,60 @@ namespace WebHost
         internal ResponseSink(HttpListenerContext ctx, RequestData request) { this.ctx = ctx; Request = request; }
         public override object InitializeLifetimeService() { return null; } // disconnected explicitly in Finish
 
-        internal int Assign(Generation g)
-        {
-            lock (this) { if (started || done) return -1; Gen = g; return token = ++lastToken; }
-        }
+        internal int Assign(Generation g) { lock (this) { if (started || done) return -1; Gen = g; return token = ++lastToken; } }
 
         internal bool Release(Generation g)
         {
             lock (this) { if (Gen != g || started || done) return false; Gen = null; token = 0; return true; }
         }
 
-        /// <summary>headers: name/value pairs, sent with the first call only.</summary>
+        /// <summary>headers: name/value pairs, given with the first call only.</summary>
         public void Send(int tok, int status, string description, string[] headers, byte[] data, int count, bool final)
         {
-            lock (this)
-            {
-                if (tok != token || done) return;
-                var r = ctx.Response;
-                try
-                {
-                    if (!started)
-                    {
-                        started = true;
-                        r.StatusCode = status;
-                        if (!string.IsNullOrEmpty(description)) r.StatusDescription = description;
-                        bool length = false;
-                        for (int i = 0; headers != null && i + 1 < headers.Length; i += 2)
-                        {
-                            string name = headers[i], value = headers[i + 1];
-                            switch (name.ToLowerInvariant())
-                            {
-                                case "content-length": long n; if (long.TryParse(value, out n)) { r.ContentLength64 = n; length = true; } break;
-                                case "content-type": r.ContentType = value; break;
-                                case "transfer-encoding": case "connection": case "date": case "server": case "keep-alive": break;
-                                default: r.Headers.Add(name, value); break;
-                            }
-                        }
-                        if (!length && status != 204 && status != 304 && status >= 200)
-                        {
-                            if (final) r.ContentLength64 = count;
-                            else if (ctx.Request.ProtocolVersion >= HttpVersion.Version11) r.SendChunked = true;
-                            else r.KeepAlive = false;
-                        }
-                    }
-                    if (count > 0 && Request.Verb != "HEAD") r.OutputStream.Write(data, 0, count);
-                }
-                catch (Exception) { Finish(false); } // client went away
-            }
+            lock (this) if (tok == token && !done) try { Write(status, description, headers, data, count, final); } catch (Exception) { Finish(false); }
         }
 
-        /// <summary>The domain was unloading when the request got its turn there: send it again elsewhere.</summary>
+        void Write(int status, string description, string[] headers, byte[] data, int count, bool final)
+        {
+            var r = ctx.Response;
+            if (!started)
+            {
+                started = true;
+                r.StatusCode = status;
+                if (!string.IsNullOrEmpty(description)) r.StatusDescription = description;
+                bool length = false;
+                for (int i = 0; headers != null && i + 1 < headers.Length; i += 2)
+                    switch (headers[i].ToLowerInvariant())
+                    {
+                        case "content-length": r.ContentLength64 = long.Parse(headers[i + 1]); length = true; break;
+                        case "content-type": r.ContentType = headers[i + 1]; break;
+                        case "transfer-encoding": case "connection": case "date": case "server": case "keep-alive": break;
+                        default: r.Headers.Add(headers[i], headers[i + 1]); break;
+                    }
+                if (!length && status != 204 && status != 304 && status >= 200)
+                {
+                    if (final) r.ContentLength64 = count;
+                    else if (ctx.Request.ProtocolVersion >= HttpVersion.Version11) r.SendChunked = true;
+                    else r.KeepAlive = false;
+                }
+            }
+            if (count > 0 && Request.Verb != "HEAD") r.OutputStream.Write(data, 0, count);
+        }
+
+        /// <summary>The domain was unloading when the request got its turn there: send it again.</summary>
         public void Reject(int tok)
         {
             Generation g;
             lock (this) { if (tok != token) return; g = Gen; }
             Program.Retire(g);
-            if (Release(g)) ThreadPool.QueueUserWorkItem(_ => Program.Dispatch(this));
+            if (Release(g)) Program.Start(() => Program.Dispatch(this));
         }
 
         public void End(int tok)
         {
-            lock (this)
+            lock (this) if (tok == token && !done)
             {
-                if (tok != token || done) return;
-                if (!started) Send(tok, 200, "OK", null, null, 0, true);
+                if (!started) try { Write(200, "OK", null, null, 0, true); } catch (Exception) { }
                 Finish(true);
             }
         }

@@ -1,8 +1,10 @@
 // WebHost (IIS stand-in), application-domain side: the cross-domain Host and the HttpWorkerRequest that
 // carries one HttpListener request into ASP.NET and its response back out through a ResponseSink.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -17,39 +19,62 @@ namespace WebHost
     public sealed class RequestData
     {
         public string Verb, RawUrl, Path, Query, Protocol, RemoteAddress, LocalAddress;
-        public string[] HeaderNames, HeaderValues;
+        public string[] Headers; // name/value pairs
         public byte[] Body;
         public int RemotePort, LocalPort;
     }
 
     /// <summary>Lives in the application domain made by ApplicationHost.CreateApplicationHost.</summary>
-    public sealed class Host : MarshalByRefObject
+    public sealed unsafe class Host : MarshalByRefObject
     {
         static readonly FieldInfo unloading = typeof(HttpRuntime).GetField("domainUnloading", BindingFlags.NonPublic | BindingFlags.Static);
+        static int inflight;
+        static int* gate;
 
         public override object InitializeLifetimeService() { return null; }
 
-        /// <summary>Mono's HttpRuntime silently drops requests once the domain is unloading.</summary>
-        public bool IsUnloading() { return unloading != null && (bool)unloading.GetValue(null); }
-
-        public void Watch(UnloadNotifier notifier)
+        public void Init(long gateAddress, ResponseSink warmUp)
         {
-            AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { notifier.Unloading(); } catch (Exception) { } };
+            gate = (int*)gateAddress;
+            AppDomain.CurrentDomain.DomainUnload += Closing;
         }
 
-        /// <summary>Runs the request on a thread of this domain's pool and returns at once, so that listener threads
-        /// are not inside the domain when it unloads.</summary>
+        /// <summary>Before the domain goes: shut the gate, wait until no listener thread is inside and the
+        /// requests in here are done (up to 30 s), close WCF service hosts (their listener threads, when aborted by
+        /// the unload, crash Mono 6.8), then tell the listener the domain is gone.</summary>
+        static void Closing(object sender, EventArgs e)
+        {
+            Interlocked.Exchange(ref gate[0], 1);
+            for (int i = 0; i < 300 && (Volatile.Read(ref inflight) > 0 || Volatile.Read(ref gate[1]) > 0); i++) Thread.Sleep(100);
+            var wcf = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "System.ServiceModel");
+            var svc = wcf == null ? null : wcf.GetType("System.ServiceModel.Channels.SvcHttpHandlerFactory");
+            var handlers = svc == null ? null : svc.GetField("handlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as IDictionary;
+            if (handlers != null)
+                lock (handlers) foreach (var h in handlers.Values.Cast<object>().ToArray())
+                    try { h.GetType().GetMethod("Close").Invoke(h, null); } catch (Exception) { }
+            Interlocked.Exchange(ref gate[0], 2);
+        }
+
+        /// <summary>Mono's HttpRuntime silently drops requests once the domain is unloading.</summary>
+        static bool IsUnloading() { return gate[0] != 0 || unloading != null && (bool)unloading.GetValue(null); }
+
+        public void Unload() { HttpRuntime.UnloadAppDomain(); }
+
+        /// <summary>Runs the request on a new thread of this domain and returns at once.</summary>
         public bool Process(RequestData request, ResponseSink sink, int token)
         {
             if (IsUnloading()) return false;
+            Interlocked.Increment(ref inflight);
             var wr = new WorkerRequest(request, sink, token);
-            ThreadPool.QueueUserWorkItem(_ =>
+            new Thread(() =>
             {
-                if (IsUnloading()) sink.Reject(token); // HttpRuntime would drop it silently
-                else HttpRuntime.ProcessRequest(wr);
-            });
+                try { if (!IsUnloading()) HttpRuntime.ProcessRequest(wr); }
+                finally { if (!wr.Touched) { sink.Reject(token); Done(); } } // HttpRuntime dropped it: send it again
+            }) { IsBackground = true }.Start();
             return true;
         }
+
+        internal static void Done() { Interlocked.Decrement(ref inflight); }
     }
 
     sealed class WorkerRequest : SimpleWorkerRequest
@@ -57,25 +82,24 @@ namespace WebHost
         readonly RequestData q;
         readonly ResponseSink sink;
         readonly int token;
-        readonly string appDir, filePath, pathInfo = "";
+        readonly string appDir = HttpRuntime.AppDomainAppPath.TrimEnd('/') + "/", filePath, pathInfo = "";
         readonly string[] known = new string[RequestHeaderMaximum];
         readonly List<string[]> unknown = new List<string[]>();
-        int status = 200;
-        string statusText = "OK";
         readonly List<string> headers = new List<string>();
         readonly MemoryStream buffer = new MemoryStream();
+        int status = 200;
+        string statusText = "OK";
         bool headersSent, ended;
+        internal volatile bool Touched;
 
         public WorkerRequest(RequestData q, ResponseSink sink, int token)
             : base("/", HttpRuntime.AppDomainAppPath, q.Path.TrimStart('/'), q.Query, TextWriter.Null)
         {
             this.q = q; this.sink = sink; this.token = token;
-            appDir = HttpRuntime.AppDomainAppPath.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-            for (int i = 0; i < q.HeaderNames.Length; i++)
+            for (int i = 0; i + 1 < q.Headers.Length; i += 2)
             {
-                int k = GetKnownRequestHeaderIndex(q.HeaderNames[i]);
-                if (k >= 0) known[k] = q.HeaderValues[i];
-                else unknown.Add(new[] { q.HeaderNames[i], q.HeaderValues[i] });
+                int k = GetKnownRequestHeaderIndex(q.Headers[i]);
+                if (k >= 0) known[k] = q.Headers[i + 1]; else unknown.Add(new[] { q.Headers[i], q.Headers[i + 1] });
             }
             // path info starts after the first segment that is an existing file (/Service.svc/mex, /x.ashx/y)
             filePath = q.Path;
@@ -84,12 +108,12 @@ namespace WebHost
         }
 
         // ---- request ----
-        public override string GetHttpVerbName() { return q.Verb; }
-        public override string GetHttpVersion() { return q.Protocol; }
+        public override string GetHttpVerbName() { Touched = true; return q.Verb; }
+        public override string GetHttpVersion() { Touched = true; return q.Protocol; }
         public override string GetProtocol() { return "http"; }
         public override bool IsSecure() { return false; }
         public override string GetRawUrl() { return q.RawUrl; }
-        public override string GetUriPath() { return q.Path; }
+        public override string GetUriPath() { Touched = true; return q.Path; }
         public override string GetQueryString() { return q.Query; }
         public override byte[] GetQueryStringRawBytes() { return Encoding.UTF8.GetBytes(q.Query); }
         public override string GetFilePath() { return filePath; }
@@ -105,15 +129,13 @@ namespace WebHost
         public override string GetServerName()
         {
             string host = known[HeaderHost];
-            if (string.IsNullOrEmpty(host)) return q.LocalAddress;
-            int c = host.LastIndexOf(':');
-            return c > 0 && host.IndexOf(']', c) < 0 ? host.Substring(0, c) : host;
+            int c = host == null ? -1 : host.LastIndexOf(':');
+            return string.IsNullOrEmpty(host) ? q.LocalAddress : c > 0 && host.IndexOf(']', c) < 0 ? host.Substring(0, c) : host;
         }
 
         public override string MapPath(string virtualPath)
         {
-            string rel = (virtualPath ?? "").TrimStart('/');
-            if (rel.StartsWith("~")) rel = rel.Substring(1).TrimStart('/');
+            string rel = (virtualPath ?? "").TrimStart('~').TrimStart('/');
             return System.IO.Path.Combine(appDir, rel.Replace('/', System.IO.Path.DirectorySeparatorChar));
         }
 
@@ -121,15 +143,15 @@ namespace WebHost
         public override string[][] GetUnknownRequestHeaders() { return unknown.ToArray(); }
         public override string GetUnknownRequestHeader(string name)
         {
-            foreach (var h in unknown) if (string.Equals(h[0], name, StringComparison.OrdinalIgnoreCase)) return h[1];
-            return null;
+            var h = unknown.Find(x => string.Equals(x[0], name, StringComparison.OrdinalIgnoreCase));
+            return h == null ? null : h[1];
         }
 
         public override string GetServerVariable(string name)
         {
             switch (name)
             {
-                case "GATEWAY_INTERFACE": return "CGI/1.1"; // else Mono's HttpResponse chunk-encodes itself
+                case "GATEWAY_INTERFACE": return "CGI/1.1"; // otherwise Mono's HttpResponse chunk-encodes on its own
                 case "SERVER_SOFTWARE": return "WebHost";
                 case "SERVER_PROTOCOL": return q.Protocol;
                 case "SERVER_NAME": return GetServerName();
@@ -144,12 +166,11 @@ namespace WebHost
                 case "PATH_INFO": return q.Path;
                 case "PATH_TRANSLATED": return MapPath(q.Path);
                 case "APPL_PHYSICAL_PATH": return appDir;
-                case "APPL_MD_PATH": return "/LM/W3SVC/1/ROOT";
                 default: return null;
             }
         }
 
-        // the whole body was read by the listener side (chunked ones too) and has a Content-Length
+        // the listener side read the whole body (chunked ones too) and gave it a Content-Length
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
         public override byte[] GetPreloadedEntityBody() { return q.Body.Length > 0 ? q.Body : null; }
         public override int GetPreloadedEntityBodyLength() { return q.Body.Length; }
@@ -165,7 +186,7 @@ namespace WebHost
         // ---- response ----
         public override void SendStatus(int statusCode, string statusDescription) { status = statusCode; statusText = statusDescription; }
         public override void SendKnownResponseHeader(int index, string value) { SendUnknownResponseHeader(GetKnownResponseHeaderName(index), value); }
-        public override void SendUnknownResponseHeader(string name, string value) { if (!headersSent) { headers.Add(name); headers.Add(value); } }
+        public override void SendUnknownResponseHeader(string name, string value) { if (!headersSent) headers.AddRange(new[] { name, value }); }
         public override void SendCalculatedContentLength(int contentLength) { SendCalculatedContentLength((long)contentLength); }
         public override void SendCalculatedContentLength(long contentLength) { SendUnknownResponseHeader("Content-Length", contentLength.ToString()); }
         public override bool HeadersSent() { return headersSent; }
@@ -192,11 +213,9 @@ namespace WebHost
             if (length < 0) length = f.Length - offset;
             f.Seek(offset, SeekOrigin.Begin);
             var chunk = new byte[65536];
-            int n;
-            while (length > 0 && (n = f.Read(chunk, 0, (int)Math.Min(chunk.Length, length))) > 0)
+            for (int n; length > 0 && (n = f.Read(chunk, 0, (int)Math.Min(chunk.Length, length))) > 0; length -= n)
             {
                 buffer.Write(chunk, 0, n);
-                length -= n;
                 if (buffer.Length >= 1 << 20) Push(false); // stream big files instead of holding them
             }
         }
@@ -205,15 +224,15 @@ namespace WebHost
         {
             if (ended || (!final && buffer.Length == 0)) return;
             try { sink.Send(token, status, statusText, headersSent ? null : headers.ToArray(), buffer.ToArray(), (int)buffer.Length, final); }
-            catch (Exception) { ended = true; } // listener side gone (response finished or host shutting down)
+            catch (Exception) { ended = true; } // listener side gone
             headersSent = true;
             buffer.SetLength(0);
         }
 
         public override void FlushResponse(bool finalFlush) { Push(finalFlush); }
 
-        // Response.Close() and HttpRuntime's error pages call CloseConnection, the pipeline calls EndOfRequest:
-        // both finish the response normally so keep-alive goes on (no Abort).
+        // the pipeline ends with EndOfRequest; Response.Close() and HttpRuntime's error pages call CloseConnection
+        // (sometimes alone): both finish the response normally, so keep-alive goes on (no Abort)
         public override void EndOfRequest() { Finish(); }
         public override void CloseConnection() { Finish(); }
 
@@ -223,6 +242,7 @@ namespace WebHost
             Push(true);
             ended = true;
             try { sink.End(token); } catch (Exception) { }
+            Host.Done();
         }
     }
 }
