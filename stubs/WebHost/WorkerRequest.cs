@@ -1,7 +1,6 @@
 // WebHost (IIS stand-in), application-domain side: the cross-domain Host and the HttpWorkerRequest that
-// carries one HttpListener request into ASP.NET and its response back out through a ResponseSink.
+// carries one request read by Program.Serve into ASP.NET and its response back out through a ResponseSink.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -39,19 +38,12 @@ namespace WebHost
             AppDomain.CurrentDomain.DomainUnload += Closing;
         }
 
-        /// <summary>Before the domain goes: shut the gate, wait until no listener thread is inside and the
-        /// requests in here are done (up to 30 s), close WCF service hosts (their listener threads, when aborted by
-        /// the unload, crash Mono 6.8), then tell the listener the domain is gone.</summary>
+        /// <summary>Before the domain goes (DomainUnload comes before Mono aborts its threads): shut the gate, wait
+        /// until no host thread is inside and the requests in here are done (up to 30 s), then mark it gone.</summary>
         static void Closing(object sender, EventArgs e)
         {
             Interlocked.Exchange(ref gate[0], 1);
             for (int i = 0; i < 300 && (Volatile.Read(ref inflight) > 0 || Volatile.Read(ref gate[1]) > 0); i++) Thread.Sleep(100);
-            var wcf = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "System.ServiceModel");
-            var svc = wcf == null ? null : wcf.GetType("System.ServiceModel.Channels.SvcHttpHandlerFactory");
-            var handlers = svc == null ? null : svc.GetField("handlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as IDictionary;
-            if (handlers != null)
-                lock (handlers) foreach (var h in handlers.Values.Cast<object>().ToArray())
-                    try { h.GetType().GetMethod("Close").Invoke(h, null); } catch (Exception) { }
             Interlocked.Exchange(ref gate[0], 2);
         }
 
@@ -82,14 +74,14 @@ namespace WebHost
         readonly RequestData q;
         readonly ResponseSink sink;
         readonly int token;
-        readonly string appDir = HttpRuntime.AppDomainAppPath.TrimEnd('/') + "/", filePath, pathInfo = "";
+        readonly string appDir = HttpRuntime.AppDomainAppPath.TrimEnd('/') + "/", path, filePath, pathInfo = "";
         readonly string[] known = new string[RequestHeaderMaximum];
         readonly List<string[]> unknown = new List<string[]>();
         readonly List<string> headers = new List<string>();
         readonly MemoryStream buffer = new MemoryStream();
         int status = 200;
         string statusText = "OK";
-        bool headersSent, ended;
+        bool headersSent, ended, finished;
         internal volatile bool Touched;
 
         public WorkerRequest(RequestData q, ResponseSink sink, int token)
@@ -101,10 +93,12 @@ namespace WebHost
                 int k = GetKnownRequestHeaderIndex(q.Headers[i]);
                 if (k >= 0) known[k] = q.Headers[i + 1]; else unknown.Add(new[] { q.Headers[i], q.Headers[i + 1] });
             }
+            path = filePath = q.Path; // a folder gets its default document, as in IIS
+            string doc = q.Path.EndsWith("/") ? new[] { "Default.aspx", "default.aspx", "index.html", "Default.htm" }.FirstOrDefault(d => File.Exists(MapPath(q.Path + d))) : null;
+            if (doc != null) path = filePath = q.Path + doc;
             // path info starts after the first segment that is an existing file (/Service.svc/mex, /x.ashx/y)
-            filePath = q.Path;
-            for (int p = q.Path.IndexOf('/', 1); p > 0; p = q.Path.IndexOf('/', p + 1))
-                if (File.Exists(MapPath(q.Path.Substring(0, p)))) { filePath = q.Path.Substring(0, p); pathInfo = q.Path.Substring(p); break; }
+            for (int p = path.IndexOf('/', 1); p > 0; p = path.IndexOf('/', p + 1))
+                if (File.Exists(MapPath(path.Substring(0, p)))) { filePath = path.Substring(0, p); pathInfo = path.Substring(p); break; }
         }
 
         // ---- request ----
@@ -113,7 +107,7 @@ namespace WebHost
         public override string GetProtocol() { return "http"; }
         public override bool IsSecure() { return false; }
         public override string GetRawUrl() { return q.RawUrl; }
-        public override string GetUriPath() { Touched = true; return q.Path; }
+        public override string GetUriPath() { Touched = true; return path; }
         public override string GetQueryString() { return q.Query; }
         public override byte[] GetQueryStringRawBytes() { return Encoding.UTF8.GetBytes(q.Query); }
         public override string GetFilePath() { return filePath; }
@@ -163,14 +157,14 @@ namespace WebHost
                 case "REQUEST_METHOD": return q.Verb;
                 case "QUERY_STRING": return q.Query;
                 case "URL": case "SCRIPT_NAME": return filePath;
-                case "PATH_INFO": return q.Path;
-                case "PATH_TRANSLATED": return MapPath(q.Path);
+                case "PATH_INFO": return path;
+                case "PATH_TRANSLATED": return MapPath(path);
                 case "APPL_PHYSICAL_PATH": return appDir;
                 default: return null;
             }
         }
 
-        // the listener side read the whole body (chunked ones too) and gave it a Content-Length
+        // Program.Serve read the whole body (chunked ones too) and gave it a Content-Length
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
         public override byte[] GetPreloadedEntityBody() { return q.Body.Length > 0 ? q.Body : null; }
         public override int GetPreloadedEntityBodyLength() { return q.Body.Length; }
@@ -238,7 +232,8 @@ namespace WebHost
 
         void Finish()
         {
-            if (ended) return;
+            if (finished) return;
+            finished = true;
             Push(true);
             ended = true;
             try { sink.End(token); } catch (Exception) { }
