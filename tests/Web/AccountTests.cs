@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
@@ -47,27 +46,15 @@ namespace Tests
             return new Autorizar { Roles = roles }.Decide(c.HttpContext);
         }
 
-        // Runs Global.asax's Application_PostAuthenticateRequest for a signed-in (forms) user. Building System.Web's HttpRequest
-        // swaps Mono's configuration system for the web one (no App.config settings afterwards): it is put back when done.
+        // Runs Global.asax's Application_PostAuthenticateRequest for a signed-in (forms) user.
         private static IPrincipal UsuarioDeGlobalAsax(string email)
         {
-            var campo = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            var configuracion = campo.GetValue(null);
-            try
-            {
-                var http = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()));
-                http.User = new GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket(email, false, 30)), new string[0]);
-                var app = new MvcApplication();
-                foreach (var f in typeof(HttpApplication).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(HttpContext)))
-                    f.SetValue(app, http);
-                campo.SetValue(null, configuracion);
-                typeof(MvcApplication).GetMethod("Application_PostAuthenticateRequest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
-                return http.User;
-            }
-            finally
-            {
-                campo.SetValue(null, configuracion);
-            }
+            var http = ControllerHarness.SystemWebContext(new GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket(email, false, 30)), new string[0]));
+            var app = new MvcApplication();
+            foreach (var f in typeof(HttpApplication).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(HttpContext)))
+                f.SetValue(app, http);
+            typeof(MvcApplication).GetMethod("Application_PostAuthenticateRequest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
+            return http.User;
         }
 
         [Fact]

@@ -2,8 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Mvc;
@@ -13,14 +15,21 @@ namespace Tests.Web
 {
     /// <summary>
     /// Runs a controller of the web app the way MVC does, without a web server: a signed-in user with a role,
-    /// the request's form, query string and uploaded files, Server.MapPath on a temporary web root, session-backed TempData.
+    /// the request's form, query string and uploaded files, Server.MapPath on a temporary web root, session-backed TempData,
+    /// response headers.
     /// </summary>
     public static class ControllerHarness
     {
         public static readonly string WebRoot = Path.Combine(Path.GetTempPath(), "club-web-" + Guid.NewGuid().ToString("N"));
 
+        // Mono: System.Web's first HttpCookie or HttpRequest starts WebConfigurationManager, which takes ConfigurationManager over
+        // for good (App.config's AppSettings then read null). It is started here, once, and the client configuration put back.
         static ControllerHarness()
         {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var appConfig = configSystem.GetValue(null);
+            new HttpCookie("start");
+            configSystem.SetValue(null, appConfig);
             foreach (var d in new[] { "App_Data/Output", "App_Data/Temp", "Fotos", "Reports" })
                 Directory.CreateDirectory(Path.Combine(WebRoot, d));
             var routes = RouteTable.Routes;
@@ -44,6 +53,12 @@ namespace Tests.Web
         public static string MapPath(string path)
         {
             return Path.Combine(WebRoot, (path ?? "").TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>System.Web's own HttpContext (what Global.asax's handlers read) for a user, after the configuration start above.</summary>
+        public static HttpContext SystemWebContext(IPrincipal user)
+        {
+            return new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter())) { User = user };
         }
 
         /// <summary>An uploaded file from bytes.</summary>
@@ -99,6 +114,7 @@ namespace Tests.Web
             public override string this[string key] => _query[key] ?? _form[key];
             public override HttpFileCollectionBase Files => _files;
             public override HttpCookieCollection Cookies => _cookies;
+            public override string MapPath(string virtualPath) => ControllerHarness.MapPath(virtualPath);
             public override string ApplicationPath => "/";
             public override string AppRelativeCurrentExecutionFilePath => "~/";
             public override string PathInfo => "";
@@ -111,6 +127,9 @@ namespace Tests.Web
         private class FakeResponse : HttpResponseBase
         {
             private readonly HttpCookieCollection _cookies = new HttpCookieCollection();
+            private readonly NameValueCollection _headers = new NameValueCollection();
+            public override NameValueCollection Headers => _headers;
+            public override void AppendHeader(string name, string value) => _headers.Add(name, value);
             public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
             public override HttpCookieCollection Cookies => _cookies;
             public override int StatusCode { get; set; }

@@ -8,10 +8,8 @@ using Servicios.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
@@ -27,16 +25,6 @@ namespace Tests
     public class RecibosTests : TestDb
     {
         private static readonly DateTime Hoy = DateTime.Now;
-
-        // Mono: the first HttpCookie (TraducirArchivo sets one) starts WebConfigurationManager, which takes ConfigurationManager
-        // over for good (AppSettings then read null). Start it here and give back a client configuration (App.config).
-        static RecibosTests()
-        {
-            new HttpCookie("bloquear");
-            var sistema = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            var cliente = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            if (sistema != null && cliente != null) sistema.SetValue(null, Activator.CreateInstance(cliente, true));
-        }
 
         private static object Prop(object o, string nombre) => o.GetType().GetProperty(nombre).GetValue(o);
 
@@ -336,30 +324,12 @@ namespace Tests
             Assert.Equal(FormaDePago.Anual, Datos.Recibos(externo.SocioID).Last().FormaDePago);
         }
 
-        // Imprimir calls Response.AppendHeader, which the harness response lacks.
-        private class Respuesta : HttpResponseBase
-        {
-            public readonly NameValueCollection Cabeceras = new NameValueCollection();
-            public override void AppendHeader(string name, string value) => Cabeceras.Add(name, value);
-        }
-
-        private class Contexto : HttpContextBase
-        {
-            private readonly HttpContextBase _c;
-            private readonly HttpResponseBase _r;
-            public Contexto(HttpContextBase c, HttpResponseBase r) { _c = c; _r = r; }
-            public override HttpResponseBase Response => _r;
-            public override HttpServerUtilityBase Server => _c.Server;
-        }
-
         [Fact]
         public void W17_ImprimirReciboPdf()
         {
             var socio = Socio(Activo, MediosDePago.Visa);
             var recibo = Recibo(socio, 500, Hoy);
             var c = Ctl();
-            var respuesta = new Respuesta();
-            c.ControllerContext = new ControllerContext(new Contexto(c.HttpContext, respuesta), c.RouteData, c);
 
             var pdf = c.Imprimir(recibo.ReciboId);
             Assert.Equal("application/pdf", pdf.ContentType);
@@ -367,7 +337,7 @@ namespace Tests
             Assert.StartsWith("%PDF", texto);
             Assert.Contains(recibo.NroRecibo.ToString(), texto);
             Assert.Contains(socio.Ci, texto);
-            Assert.Equal("inline; filename=Recibo - " + socio.Ci + ".pdf", respuesta.Cabeceras["Content-Disposition"]);
+            Assert.Equal("inline; filename=Recibo - " + socio.Ci + ".pdf", c.Response.Headers["Content-Disposition"]);
         }
 
         [Fact]

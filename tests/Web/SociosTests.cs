@@ -10,7 +10,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Security.Principal;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
@@ -59,42 +58,6 @@ namespace Tests
         // 7-digit numbers like the application's (Create takes the highest one and adds a check digit).
         private static Socio SocioNro(Guid categoria, MediosDePago medio = MediosDePago.Visa, FormaDePago forma = FormaDePago.Anual, int edad = 30, Action<Socio> cambios = null)
             => Socio(categoria, medio, forma, edad, s => { s.NroSocio = 9200000 + s.NroSocio; cambios?.Invoke(s); });
-
-        // Imprimir calls Response.AppendHeader and Edit Request.MapPath, which the harness lacks.
-        private class Respuesta : HttpResponseBase
-        {
-            public readonly NameValueCollection Cabeceras = new NameValueCollection();
-            public override void AppendHeader(string name, string value) => Cabeceras.Add(name, value);
-        }
-
-        private class Peticion : HttpRequestBase
-        {
-            private readonly HttpRequestBase _r;
-            public Peticion(HttpRequestBase r) { _r = r; }
-            public override NameValueCollection Form => _r.Form;
-            public override HttpFileCollectionBase Files => _r.Files;
-            public override string MapPath(string virtualPath) => ControllerHarness.MapPath(virtualPath);
-        }
-
-        private class Contexto : HttpContextBase
-        {
-            private readonly HttpContextBase _c;
-            public readonly Respuesta Respuesta = new Respuesta();
-            public Contexto(HttpContextBase c) { _c = c; }
-            public override HttpRequestBase Request => new Peticion(_c.Request);
-            public override HttpResponseBase Response => Respuesta;
-            public override HttpServerUtilityBase Server => _c.Server;
-            public override HttpSessionStateBase Session => _c.Session;
-            public override IPrincipal User { get => _c.User; set => _c.User = value; }
-            public override IDictionary Items => _c.Items;
-        }
-
-        private static Contexto ConContexto(Controller c)
-        {
-            var contexto = new Contexto(c.HttpContext);
-            c.ControllerContext = new ControllerContext(contexto, c.RouteData, c);
-            return contexto;
-        }
 
         private static NameValueCollection Tabla(string busqueda, int columnaOrden, string dir, int start, int length, params string[] columnas)
         {
@@ -177,7 +140,6 @@ namespace Tests
 
             vm.Interior = false;
             c = Ctl(files: Foto());
-            ConContexto(c);
             Assert.Equal("Details", ((RedirectToRouteResult)c.Edit(vm)).RouteValues["action"]);
             Assert.Equal("El socio fue editado correctamente", Mensaje(c));
             var editado = LeerSocio(socio.SocioID);
@@ -300,13 +262,12 @@ namespace Tests
             Assert.False(File.Exists(ControllerHarness.MapPath("~/Fotos/orig.jpg")));
 
             c = Ctl();
-            var contexto = ConContexto(c);
             var pdf = c.Imprimir(socio.SocioID);
             Assert.Equal("application/pdf", pdf.ContentType);
             var texto = Encoding.ASCII.GetString(pdf.FileContents);
             Assert.StartsWith("%PDF", texto);
             Assert.Contains(socio.NroSocio.ToString(), texto);
-            Assert.Equal("inline; filename=Carnet - " + socio.Ci + ".pdf", contexto.Respuesta.Cabeceras["Content-Disposition"]);
+            Assert.Equal("inline; filename=Carnet - " + socio.Ci + ".pdf", c.Response.Headers["Content-Disposition"]);
         }
 
         [Fact]
