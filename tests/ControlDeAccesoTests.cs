@@ -137,6 +137,15 @@ namespace Tests
         }
 
         [Fact]
+        public void EnviarAccesos_SocioQueNoExiste_NoSeGuarda()
+        {
+            service.EnviarAccesos(new[] { new CA_Acceso { SocioId = Guid.NewGuid(), FechaId = fecha, FehcaAcceso = DateTime.Now, AccesoResult = CA_AccesoResult.Habilitado } });
+
+            using (var db = new ApplicationDbContext())
+                Assert.Equal(1, db.Accesos.Count()); // only the seeded one of "interior"
+        }
+
+        [Fact]
         public void CargarPreSocios_Stores()
         {
             var ok = service.CargarPreSocios(new[]

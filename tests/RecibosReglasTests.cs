@@ -1,4 +1,5 @@
 using Entidades;
+using Entidades.Dtos;
 using Servicios;
 using System;
 using System.Linq;
@@ -7,7 +8,7 @@ using static Tests.Datos;
 
 namespace Tests
 {
-    /// <summary>The monthly run (RecibosServices.GenerarRecibos) and the periodicity change (ConvertirRecibo).</summary>
+    /// <summary>The monthly run (RecibosServices.GenerarRecibos), receipt numbers and the periodicity change (ConvertirRecibo).</summary>
     public class RecibosReglasTests : TestDb
     {
         private static readonly DateTime Hoy = DateTime.Now;
@@ -24,6 +25,16 @@ namespace Tests
             Cambiar(db => db.Socios.Find(socio.SocioID).FechaProximoPago = Hoy); // aun si le vuelve a corresponder
             Assert.Equal(-1, new RecibosServices().GenerarRecibos("test"));
             Assert.Single(Recibos(socio.SocioID));
+        }
+
+        [Fact]
+        public void Create_NumerosDeReciboNoSeRepiten()
+        {
+            var socio = Socio(Activo, MediosDePago.OCA);
+            for (var i = 0; i < 2; i++)
+                new RecibosServices().Create(new ReciboDto { SocioId = socio.SocioID, Estado = EstadoRecibo.Pendiente, Monto = 700, StrFechaGenerado = "3/" + Hoy.Year, FormaDePago = FormaDePago.Mensual }, "test");
+
+            Assert.Equal(new[] { 100000, 100001 }, Recibos(socio.SocioID).Select(x => x.NroRecibo).OrderBy(x => x).ToArray());
         }
 
         [Fact]

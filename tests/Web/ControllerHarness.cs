@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.CodeDom.Compiler;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -9,18 +10,26 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Mvc;
+using System.Web.Mvc.Razor;
+using System.Web.Razor;
 using System.Web.Routing;
+using System.Web.WebPages;
+using System.Xml.Linq;
+using Microsoft.CSharp;
 
 namespace Tests.Web
 {
     /// <summary>
     /// Runs a controller of the web app the way MVC does, without a web server: a signed-in user with a role,
     /// the request's form, query string and uploaded files, Server.MapPath on a temporary web root, session-backed TempData,
-    /// response headers.
+    /// response headers, and the app's views rendered by Razor.
     /// </summary>
     public static class ControllerHarness
     {
         public static readonly string WebRoot = Path.Combine(Path.GetTempPath(), "club-web-" + Guid.NewGuid().ToString("N"));
+
+        // The web app's own root (its views), above the tests' bin folder.
+        private static readonly string AppRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../003_WebApplication1/src/WebApplication1"));
 
         // Mono: System.Web's first HttpCookie or HttpRequest starts WebConfigurationManager, which takes ConfigurationManager over
         // for good (App.config's AppSettings then read null). It is started here, once, and the client configuration put back.
@@ -61,6 +70,39 @@ namespace Tests.Web
             return new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter())) { User = user };
         }
 
+        /// <summary>The HTML of the view a controller returned, compiled from the app's .cshtml as MVC does (namespaces of Views/Web.config).</summary>
+        public static string Render(Controller controller, ViewResultBase result)
+        {
+            var virtualPath = "~/Views/" + controller.RouteData.Values["controller"] + "/" + result.ViewName + ".cshtml";
+            var file = Path.Combine(AppRoot, virtualPath.Substring(2));
+            var host = new MvcWebPageRazorHost(virtualPath, file);
+            foreach (var ns in XDocument.Load(Path.Combine(AppRoot, "Views/Web.config")).Descendants("namespaces").Elements("add"))
+                host.NamespaceImports.Add(ns.Attribute("namespace").Value);
+            GeneratorResults code;
+            using (var reader = new StreamReader(file))
+                code = new RazorTemplateEngine(host).GenerateCode(reader);
+            var references = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location != "").Select(a => a.Location).ToArray();
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromDom(new CompilerParameters(references), code.GeneratedCode);
+            var page = (WebViewPage)compiled.CompiledAssembly.CreateInstance(host.DefaultNamespace + "." + host.DefaultClassName);
+            var writer = new StringWriter();
+            page.VirtualPath = virtualPath;
+            page.ViewContext = new ViewContext(controller.ControllerContext, new RazorView(controller.ControllerContext, virtualPath, null, false, null), result.ViewData, result.TempData, writer);
+            page.ViewData = result.ViewData;
+            page.InitHelpers();
+            AppDomain.CurrentDomain.SetData(".appPath", AppRoot + "/");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext.Current = SystemWebContext(controller.User); // AntiForgeryToken reads it
+            try
+            {
+                page.ExecutePageHierarchy(new WebPageContext(controller.HttpContext, null, null), writer, null);
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+            return writer.ToString();
+        }
+
         /// <summary>An uploaded file from bytes.</summary>
         public static HttpPostedFileBase File(string name, byte[] content, string contentType = "application/octet-stream")
         {
@@ -88,6 +130,7 @@ namespace Tests.Web
             public override HttpSessionStateBase Session => _session;
             public override IDictionary Items => _items;
             public override System.Web.Caching.Cache Cache => HttpRuntime.Cache;
+            public override object GetService(Type serviceType) => null;
         }
 
         private class FakeRequest : HttpRequestBase

@@ -9,8 +9,11 @@ using System.Collections.Specialized;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using Tests.Web;
@@ -208,6 +211,32 @@ namespace Tests
             Assert.Equal("El saldo del socio fue editado correctamente y se marcaron como pagos 1 recibos", Mensaje(c));
             Assert.Equal(200, LeerSocio(socio.SocioID).SaldoSocio);
             Assert.Equal(new[] { EstadoRecibo.EfectuadoConSaldoAFavor, EstadoRecibo.Pendiente }, Datos.Recibos(socio.SocioID).Select(x => x.Estado).ToArray());
+        }
+
+        // The form shows the saldo in the club's culture (es-UY, decimal comma), the one the app binds in.
+        [Fact]
+        public void W6_ElSaldoConDecimalesSeMuestraComoSeLee()
+        {
+            var socio = SocioNro(Suscriptor, cambios: s => s.SaldoSocio = 100.5);
+            var cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("es-UY");
+            try
+            {
+                var c = Ctl();
+                var html = ControllerHarness.Render(c, (PartialViewResult)c.GetSocioSaldo(socio.Ci));
+                var form = new NameValueCollection { { "Saldo", Regex.Match(html, "name=\"Saldo\"[^>]*value=\"([^\"]*)\"").Groups[1].Value } };
+                var contexto = new ModelBindingContext
+                {
+                    ModelMetadata = ModelMetadataProviders.Current.GetMetadataForType(null, typeof(SaldoSocioVM)),
+                    ValueProvider = new NameValueCollectionValueProvider(form, CultureInfo.CurrentCulture)
+                };
+                Assert.Equal(100.5, ((SaldoSocioVM)new DefaultModelBinder().BindModel(c.ControllerContext, contexto)).Saldo);
+                Assert.True(contexto.ModelState.IsValid);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = cultura;
+            }
         }
 
         [Fact]

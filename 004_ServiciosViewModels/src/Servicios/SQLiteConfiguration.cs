@@ -11,7 +11,8 @@ namespace Servicios
 {
     /// <summary>
     /// EF6 on SQLite: the provider under both invariant names, and the SQL functions that the EF6 provider
-    /// emits and plain SQLite lacks (CHARINDEX, Reverse, last_rows_affected, TruncateTime, AddDays, DiffDays).
+    /// emits and plain SQLite lacks (CHARINDEX, Reverse, last_rows_affected, TruncateTime, AddDays, DiffDays),
+    /// and the foreign keys of schema.sql enforced on each connection (System.Data.SQLite 2.0 ignores "Foreign Keys=True").
     /// </summary>
     public class SQLiteConfiguration : DbConfiguration
     {
@@ -60,6 +61,11 @@ namespace Servicios
             {
                 var c = connection as SQLiteConnection;
                 if (c == null) return;
+                using (var pragma = c.CreateCommand())
+                {
+                    pragma.CommandText = "PRAGMA foreign_keys = ON";
+                    pragma.ExecuteNonQuery();
+                }
                 Bind(c, "CHARINDEX", 2, a => Convert.ToString(a[1]).IndexOf(Convert.ToString(a[0]), StringComparison.OrdinalIgnoreCase) + 1);
                 Bind(c, "Reverse", 1, a => { var s = Convert.ToString(a[0]).ToCharArray(); Array.Reverse(s); return new string(s); });
                 Bind(c, "last_rows_affected", 0, a => c.Changes);

@@ -966,7 +966,7 @@ namespace Servicios
             {
                 max = db.Reciboes.Max(x => x.NroRecibo);
             }
-            if (max > startingReciboNumber)
+            if (max >= startingReciboNumber)
             {
                 return max + 1;
             }
