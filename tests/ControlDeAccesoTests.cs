@@ -4,6 +4,8 @@ using Entidades;
 using Servicios;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -137,12 +139,48 @@ namespace Tests
         }
 
         [Fact]
-        public void EnviarAccesos_SocioQueNoExiste_NoSeGuarda()
+        public void EnviarAccesosYAuf_SiNoSeGuardan_ElClienteRecibeElError()
         {
-            service.EnviarAccesos(new[] { new CA_Acceso { SocioId = Guid.NewGuid(), FechaId = fecha, FehcaAcceso = DateTime.Now, AccesoResult = CA_AccesoResult.Habilitado } });
+            Assert.ThrowsAny<Exception>(() => service.EnviarAccesos(new[] { new CA_Acceso { SocioId = Guid.NewGuid(), FechaId = fecha, FehcaAcceso = DateTime.Now, AccesoResult = CA_AccesoResult.Habilitado } }));
+            var clubes = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ClubesCsvFilePath"]);
+            File.Move(clubes, clubes + ".x");
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => service.EnviarAccesosAuf(new[] { AccesoAuf("77777777", "Juan", "Nacional") }, fecha));
+            }
+            finally
+            {
+                File.Move(clubes + ".x", clubes);
+            }
 
             using (var db = new ApplicationDbContext())
-                Assert.Equal(1, db.Accesos.Count()); // only the seeded one of "interior"
+                Assert.Equal(1, db.Accesos.Count() + db.AccesosAuf.Count()); // only the seeded access of "interior"
+        }
+
+        [Fact]
+        public void ObtenerSocios_SocioInterior_CuentaSoloLosAccesosDeEsteAno()
+        {
+            using (var db = new ApplicationDbContext())
+            {
+                db.Accesos.Single().FehcaAcceso = new DateTime(DateTime.Now.Year + 1, 6, 1);
+                db.SaveChanges();
+            }
+
+            Assert.Equal(CA_AccesoResult.Habilitado, service.ObtenerSocios().Single(x => x.CI == "interior").AccesoResult);
+        }
+
+        [Fact]
+        public void ErroresDeLaBase_NoDanHabilitadoNiEscapanDelCatch()
+        {
+            using (var db = new ApplicationDbContext())
+            {
+                db.SemiHabilitadosAuf.Add(new SemiHabilitadoAuf { Cedula = "55555555" });
+                db.SaveChanges();
+                db.Database.ExecuteSqlCommand("ALTER TABLE ExcluidoMIs RENAME TO Otra; ALTER TABLE Fechas RENAME TO Otra2");
+            }
+
+            Assert.Equal(CA_AccesoResult.DebeConsultar, service.ObtenerSemiHabilitados().Single().AccesoResult);
+            Assert.Null(service.ObtenerFechas(2020));
         }
 
         [Fact]

@@ -47,24 +47,24 @@ namespace ControlDeAccesoWCF
 
         public int ObtenerSociosCount()
         {
-            var context = new ApplicationDbContext();
-            return context.Socios.Count(x => x.Activo);
+            using (var context = new ApplicationDbContext())
+                return context.Socios.Count(x => x.Activo);
         }
 
         public IEnumerable<CA_Fecha> ObtenerFechas(int ano)
         {
             try
             {
-                var context = new ApplicationDbContext();
-                return
-                    context.Fechas.Where(f => f.Dia.Year == ano)
-                        .OrderByDescending(x => x.Dia)
-                        .Select(x => new CA_Fecha
-                        {
-                            Dia = x.Dia,
-                            Id = x.Id,
-                            Nombre = x.Nombre
-                        });
+                using (var context = new ApplicationDbContext())
+                    return
+                        context.Fechas.Where(f => f.Dia.Year == ano)
+                            .OrderByDescending(x => x.Dia)
+                            .Select(x => new CA_Fecha
+                            {
+                                Dia = x.Dia,
+                                Id = x.Id,
+                                Nombre = x.Nombre
+                            }).ToList();
             }
             catch (Exception ex)
             {
@@ -96,6 +96,7 @@ namespace ControlDeAccesoWCF
             {
                 var log = new LogServices();
                 log.Log(ex);
+                throw;
             }
         }
 
@@ -133,7 +134,7 @@ namespace ControlDeAccesoWCF
             using (var context = new ApplicationDbContext())
             {
                 List<CA_Socio> lista = new List<CA_Socio>();
-                var metadatosSocios = context.Socios.Include(x => x.Recibos);
+                var metadatosSocios = context.Socios.Include(x => x.Recibos).ToList();
                 var parametros = context.Parametros.First();
 
                 System.Threading.Tasks.Parallel.ForEach(metadatosSocios, x =>
@@ -243,6 +244,7 @@ namespace ControlDeAccesoWCF
             {
                 var log = new LogServices();
                 log.Log(ex);
+                throw;
             }
         }
 
@@ -287,7 +289,7 @@ namespace ControlDeAccesoWCF
                         using (var cnt = new ApplicationDbContext())
                         {
                             DateTime fechaDesde = new DateTime(DateTime.Now.Year, 1, 1);
-                            DateTime fechaHasta = new DateTime(DateTime.Now.Year + 1, 12, 1);
+                            DateTime fechaHasta = new DateTime(DateTime.Now.Year + 1, 1, 1);
                             int accesosDelSocio = cnt.Accesos.Count(a => a.SocioId == recibo.SocioId &&
                                 a.FehcaAcceso >= fechaDesde && a.FehcaAcceso < fechaHasta);
 
@@ -325,7 +327,7 @@ namespace ControlDeAccesoWCF
                 var log = new LogServices();
                 log.Log(ex);
 
-                return CA_AccesoResult.Habilitado;
+                return CA_AccesoResult.DebeConsultar;
             }
         }
 
