@@ -204,6 +204,7 @@ namespace Tests
             var vm = (SaldoSocioVM)((PartialViewResult)Ctl().GetSocioSaldo(socio.Ci)).Model;
             Assert.Equal("_EditSaldoSocio", ((PartialViewResult)Ctl().GetSocioSaldo(socio.Ci)).ViewName);
             Assert.Equal(socio.NroSocio, vm.NroSocio);
+            Assert.IsType<HttpNotFoundResult>(Ctl().GetSocioSaldo("999")); // the page shows "No se encontró el socio"
 
             vm.Saldo = 700;
             var c = Ctl();
@@ -247,6 +248,7 @@ namespace Tests
             Assert.IsType<ViewResult>(Ctl().EditAdmin(socio.Ci));
             var parcial = (PartialViewResult)Ctl().GetSocioEditadoAdmin(socio.Ci);
             Assert.Equal("_editAdminForm", parcial.ViewName);
+            Assert.IsType<HttpNotFoundResult>(Ctl().GetSocioEditadoAdmin("999"));
             Assert.NotEmpty((IEnumerable<SelectListItem>)parcial.ViewBag.Categorias);
             var vm = (EditAdminVM)parcial.Model;
             Assert.Equal(socio.FechaProximoPago.Month + "/" + socio.FechaProximoPago.Year, vm.StrFechaProximoPago);
@@ -401,6 +403,25 @@ namespace Tests
             Assert.IsType<ViewResult>(c.Create(Alta("84")));
             Assert.Equal("Error en el guardado de la foto", Mensaje(c));
             Assert.Equal(2, Leer(db => db.Socios.Count()));
+        }
+
+        // Photos: image files only, at create and at edit; DarDeBaja posts with the anti-forgery token.
+        [Fact]
+        public void Seguridad_FotoSoloImagenYBajaConAntiforgery()
+        {
+            var socio = SocioNro(Suscriptor, cambios: s => s.Foto = new Picture { Nombre = "vieja.jpg", Extension = ".jpg", ContentType = "image/jpeg" });
+            Func<Dictionary<string, HttpPostedFileBase>> html = () => new Dictionary<string, HttpPostedFileBase> { { "archivoFoto", ControllerHarness.File("x.html", Encoding.ASCII.GetBytes("<b>x</b>"), "text/html") } };
+            var c = Ctl(files: html());
+            Assert.IsType<ViewResult>(c.Create(Alta("85")));
+            Assert.Equal("Error en el guardado de la foto", Mensaje(c));
+            c = Ctl(files: html());
+            Assert.IsType<ViewResult>(c.Edit(new SociosServices().GetSocioEdit(socio.SocioID)));
+            Assert.Equal("Error en el guardado de la foto", Mensaje(c));
+            Assert.Equal("vieja.jpg", LeerSocio(socio.SocioID).Foto.Nombre);
+            Assert.Empty(Directory.GetFiles(ControllerHarness.MapPath("~/Fotos"), "*.html"));
+
+            var baja = typeof(SociosController).GetMethod("DarDeBaja");
+            Assert.True(baja.IsDefined(typeof(HttpPostAttribute), false) && baja.IsDefined(typeof(ValidateAntiForgeryTokenAttribute), false));
         }
 
         [Fact]

@@ -69,9 +69,11 @@ namespace WebApplication1.Controllers
             //Guardo imagen (no me queda otra)
             var path = Server.MapPath("~/Fotos");
             var filename = Path.Combine(path, Path.GetFileName(id + ".jpg"));
-            MemoryStream ms = new MemoryStream(preSocio.ImagenBytes);
-            Image image = Image.FromStream(ms);
-            image.Save(filename);
+            using (MemoryStream ms = new MemoryStream(preSocio.ImagenBytes))
+            using (Image image = Image.FromStream(ms))
+            {
+                image.Save(filename);
+            }
 
             return View(new Models.ViewModels.PreSocioModel(preSocio));
         }
@@ -110,6 +112,15 @@ namespace WebApplication1.Controllers
         }
 
         #endregion
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _db.Dispose();
+            }
+            base.Dispose(disposing);
+        }
 
     }
 }

@@ -129,7 +129,11 @@ namespace WebApplication1.Controllers
         [HttpGet]
         public ActionResult Details(Guid id)
         {
-            var socio = _rewardsServices.ObtenerListado().First(x => x.SocioID == id);
+            var socio = _rewardsServices.ObtenerListado().FirstOrDefault(x => x.SocioID == id);
+            if (socio == null)
+            {
+                return HttpNotFound();
+            }
             socio.Premios = socio.Premios.OrderByDescending(x => x.FechaCreacion).ToList();
             return View("Details", socio);
         }

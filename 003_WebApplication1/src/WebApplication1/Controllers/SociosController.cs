@@ -489,8 +489,6 @@ namespace WebApplication1.Controllers
 
                         if (file != null)
                         {
-                            BorrarFoto(socio.Foto.Nombre, socio.Foto.Extension);
-
                             string nombreFisico;
                             string extension;
                             string contentType;
@@ -499,6 +497,7 @@ namespace WebApplication1.Controllers
 
                             if (!string.IsNullOrEmpty(nombreFisico))
                             {
+                                BorrarFoto(socio.Foto.Nombre, socio.Foto.Extension);
                                 socio.Foto = new Entidades.Picture
                                 {
                                     ContentType = contentType,
@@ -670,6 +669,7 @@ namespace WebApplication1.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Roles = "Master, Admin, Contador")]
         public ActionResult DarDeBaja(BajaSocioVM entity)
         {
@@ -1132,10 +1132,15 @@ namespace WebApplication1.Controllers
 
         #region FOTOS
 
+        private static readonly string[] ExtensionesFoto = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
+
         private void GuardarFoto(HttpPostedFileBase archivo, string fotoId, out string nombreFisico, out string extension, out string contentType)
         {
             contentType = archivo.ContentType;
             extension = Path.GetExtension(archivo.FileName);
+            nombreFisico = null;
+            //Solo imágenes: otro archivo deja nombreFisico vacío y el alta/edición lo rechaza
+            if (!ExtensionesFoto.Contains(extension.ToLowerInvariant())) return;
             nombreFisico = fotoId + extension;
             var DirectorioDestino = Server.MapPath("~/Fotos");
             if (!Directory.Exists(DirectorioDestino)) Directory.CreateDirectory(DirectorioDestino);
@@ -1292,6 +1297,10 @@ namespace WebApplication1.Controllers
         {
 
             Socio Socio = db.Socios.FirstOrDefault(x => x.Ci.ToLower() == ci.ToLower());
+            if (Socio == null)
+            {
+                return HttpNotFound();
+            }
 
             SaldoSocioVM model = new SaldoSocioVM
             {
@@ -1363,6 +1372,10 @@ namespace WebApplication1.Controllers
         {
 
             Socio Socio = db.Socios.FirstOrDefault(x => x.Ci.ToLower() == ci.ToLower());
+            if (Socio == null)
+            {
+                return HttpNotFound();
+            }
 
             var fechaProximoPago = Socio.FechaProximoPago.Month.ToString() + "/" + Socio.FechaProximoPago.Year.ToString();
 
@@ -1423,7 +1436,7 @@ namespace WebApplication1.Controllers
             }
             catch (Exception e)
             {
-                return Json(new { faltantes = false }, JsonRequestBehavior.AllowGet);
+                return Json(new { success = false }, JsonRequestBehavior.AllowGet);
             }
 
         }
@@ -1489,7 +1502,11 @@ namespace WebApplication1.Controllers
             var foto = socio.Foto;
 
             var path = Path.Combine(Server.MapPath("~/Fotos"), Path.GetFileName(foto.Nombre));
-            var widthFotoActual = Image.FromFile(path).Width;
+            int widthFotoActual;
+            using (var imagen = Image.FromFile(path))
+            {
+                widthFotoActual = imagen.Width;
+            }
 
             EditFotoVM model = new EditFotoVM("/Fotos/" + socio.Foto.Nombre, socio.SocioID, heigth, width, widthFotoActual);
 
@@ -1512,27 +1529,26 @@ namespace WebApplication1.Controllers
                 var newFileName = Guid.NewGuid().ToString() + Foto.Extension;
                 var newPath = Path.Combine(Server.MapPath("~/Fotos"), newFileName);
 
-                //Abrir la foto original
-                Image original = Image.FromFile(rutaFisicaFoto);
+                //Abrir la foto original (los using liberan las imágenes al terminar, aun si algo falla)
+                using (Image original = Image.FromFile(rutaFisicaFoto))
+                {
+                    //Obtener un cropped image
+                    var rectan = new Rectangle(x1, y1, w, h);
+                    using (var croppedImage = ImageHelper.CropImage(original, rectan))
 
-                //Obtener un cropped image
-                var rectan = new Rectangle(x1, y1, w, h);
-                var croppedImage = ImageHelper.CropImage(original, rectan);
+                    //Obtener imagen con el tamaño original
+                    using (var resizedImage = ImageHelper.ResizeImage(croppedImage, resultWidthPx,
+                        resultHeightPx))
+                    {
+                        //Setear nuevo nombre de la foto en la db
+                        socio.Foto.Nombre = newFileName;
 
-                //Obtener imagen con el tamaño original
-                var resizedImage = ImageHelper.ResizeImage(croppedImage, resultWidthPx,
-                    resultHeightPx);
+                        //Guardar la imagen y los cambios en la db
+                        resizedImage.Save(newPath);
 
-                //Setear nuevo nombre de la foto en la db
-                socio.Foto.Nombre = newFileName;
-
-                //Guardar la imagen y los cambios en la db
-                resizedImage.Save(newPath);
-
-                db.SaveChanges();
-
-                //Dispose de la imagen original para liberar recursos
-                original.Dispose();
+                        db.SaveChanges();
+                    }
+                }
                 //Dispose funciona como una sugerencia, por eso hacemos a continuación los colect y waiting for finalizers
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
