@@ -74,6 +74,10 @@ namespace Tests
             Assert.Equal(0, Error(ControllerHarness.Create(new CanalDeIngresoController()).ValidarEdit(new CanalDeIngreso { Id = web.Id, Nombre = "Web y redes" })));
             ControllerHarness.Create(new CanalDeIngresoController()).Edit(new CanalDeIngreso { Id = web.Id, Nombre = "Web y redes", Descripcion = "Otra" });
             Assert.Equal("Web y redes", Leer(db => db.CanalDeIngresoes.Find(web.Id).Nombre));
+            var invalido = ControllerHarness.Create(new CanalDeIngresoController());
+            invalido.ModelState.AddModelError("Nombre", "El nombre es requerido");
+            invalido.Edit(new CanalDeIngreso { Id = web.Id, Nombre = "" });
+            Assert.Null(Aviso(invalido));
 
             Assert.Equal(0, Error(ControllerHarness.Create(new CanalDeIngresoController()).ValidarBorrado(web.Id)));
             var borrar = ControllerHarness.Create(new CanalDeIngresoController());
@@ -137,14 +141,14 @@ namespace Tests
             Assert.Equal("_descripcion", desc.ViewName);
             Assert.Equal(2, ((FechaReward)desc.Model).ResultadoLocal);
 
-            Assert.False(Success(ControllerHarness.Create(new FechasRewardsController()).Procesar(id)));
+            Assert.True(Success(ControllerHarness.Create(new FechasRewardsController()).Procesar(id)));
             Assert.Equal(10, LeerSocio(exacto.SocioID).TotalPremios()); // ResultadoPencaExacto
             Assert.True(((IEnumerable<FechaReward>)((ViewResult)ControllerHarness.Create(new FechasRewardsController()).Index()).Model).Single().Procesada);
 
             ControllerHarness.Create(new FechasRewardsController()).Create(new FechaReward { Descripcion = "Otra", Inicio = DateTime.Now.AddDays(9) });
             var otra = Leer(db => db.FechaRewards.Single(x => x.Descripcion == "Otra").Id);
             new ApuestaServices().Crear(new Apuesta { Socio = exacto, Local = 1, Visitante = 1 });
-            Assert.False(Success(ControllerHarness.Create(new FechasRewardsController()).Delete(otra)));
+            Assert.True(Success(ControllerHarness.Create(new FechasRewardsController()).Delete(otra)));
             Assert.Equal(1, Leer(db => db.Apuestas.Count()));
         }
 
@@ -237,6 +241,8 @@ namespace Tests
 
             Socio(Activo);
             Assert.Equal(1, Error(c.ValidarBorrado(Canal)));
+            Assert.IsType<HttpStatusCodeResult>(c.DeleteConfirmed(Canal));
+            Assert.Equal(2, Leer(db => db.CanalDeIngresoes.Count()));
         }
 
         [Fact]
@@ -257,6 +263,20 @@ namespace Tests
             Socio(juvenil.CategoriaId);
             var c = ControllerHarness.Create(new CategoriasController());
             Assert.Equal(new[] { 1, 2 }, new[] { Vitalicio, juvenil.CategoriaId }.Select(id => Error(c.ValidarBorrado(id))));
+            Assert.All(new[] { Vitalicio, juvenil.CategoriaId }, id => Assert.IsType<HttpStatusCodeResult>(c.DeleteConfirmed(id)));
+            Assert.Equal(11, Leer(db => db.Categorias.Count()));
+        }
+
+        [Fact]
+        public void AccionesQueCambianDatos_SoloPorPostConTokenYDesmarcarReboteConRol()
+        {
+            var nombres = new[] { "GenerateEmails", "SendEmail", "SendAllEmail", "CancelEmail", "CancelAllEmail", "Delete", "Habilitar", "CambiarRol", "Suspender", "DeleteConfirmed" };
+            var acciones = new[] { typeof(MailDeudoresController), typeof(UsuariosController), typeof(CanalDeIngresoController), typeof(CategoriasController) }
+                .SelectMany(t => t.GetMethods()).Where(m => nombres.Contains(m.Name)).ToList();
+            Assert.Equal(11, acciones.Count);
+            Assert.All(acciones, m => Assert.True(m.IsDefined(typeof(HttpPostAttribute), false) && m.IsDefined(typeof(ValidateAntiForgeryTokenAttribute), false), m.Name));
+            var rol = (AuthorizeAttribute)typeof(RecibosController).GetMethod("DesmarcarRebote").GetCustomAttributes(typeof(AuthorizeAttribute), false).Single();
+            Assert.Equal("Master, Admin, Contador, Auxiliar", rol.Roles);
         }
 
         [Fact]
@@ -297,6 +317,8 @@ namespace Tests
             Cambiar(db => db.FechaRewards.Find(id).Procesada = true);
             var borrar = ControllerHarness.Create(new FechasRewardsController()).Delete(id);
             Assert.Equal("No se pueden borrar fechas ya procesadas.", Prop(((JsonResult)borrar).Data, "message"));
+            Assert.False(Success(borrar));
+            Assert.False(Success(ControllerHarness.Create(new FechasRewardsController()).Procesar(id)));
             var editar = ControllerHarness.Create(new FechasRewardsController());
             Assert.IsType<ViewResult>(editar.Edit(new FechaReward { Id = id, Descripcion = "Cambio", Inicio = inicio }));
             Assert.Equal("La fecha ya fue procesada.", Aviso(editar).Message);

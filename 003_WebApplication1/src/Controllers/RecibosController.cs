@@ -124,7 +124,7 @@ namespace WebApplication1.Controllers
         public ActionResult DescargarArchivoRedPagos()
         {
             var archivo = RecibosServices.GenerateArchivoRedPagos();
-            return File(archivo, ".application/vnd.ms-excel", "RED PAGOS " + DateTime.Now.ToShortDateString() + ".xlsx");  
+            return File(archivo, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "RED PAGOS " + DateTime.Now.ToShortDateString() + ".xlsx");  
 
         }
 
@@ -139,6 +139,7 @@ namespace WebApplication1.Controllers
             return Content("OK");
         }
 
+        [Authorize(Roles = "Master, Admin, Contador, Auxiliar")]
         // POST: Recibos/DesmarcarRebote/5
         public ActionResult DesmarcarRebote(Guid id)
         {
@@ -496,7 +497,7 @@ namespace WebApplication1.Controllers
         [HttpPost]
         public ActionResult TraducirArchivo(int ddlTipo)
         {
-            string path = Server.MapPath(ConfigurationManager.AppSettings["tempFolder"]) + @"traducir.txt";
+            string path = Server.MapPath(ConfigurationManager.AppSettings["tempFolder"]) + Guid.NewGuid() + @"traducir.txt";
 
             byte[] result;
 
@@ -533,6 +534,7 @@ namespace WebApplication1.Controllers
 
                 return View();
             }
+            System.IO.File.Delete(path);
 
             var cookie = new HttpCookie("bloquear", "false");
             Response.Cookies.Set(cookie);
@@ -543,7 +545,7 @@ namespace WebApplication1.Controllers
                 return View();
             }
 
-            return File(result, ".application/vnd.ms-excel", fileName.Split('.')[0] + "(traducido).xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", fileName.Split('.')[0] + "(traducido).xlsx");
         }
 
         [Authorize(Roles = "Master, Admin, Contador")]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
 using System.Linq;
+using System.Net;
 using System.Web;
 using System.Web.Mvc;
 using Entidades;
@@ -61,17 +62,25 @@ namespace WebApplication1.Controllers
             {
                 db.Entry(canalDeIngreso).State = EntityState.Modified;
                 db.SaveChanges();
-                
+                TempData["Notifcacion"] = new Notification { Message = "El canal de ingreso fue editado correctamente", Title = "Éxito", Type = Entidades.Type.Success };
             }
-            TempData["Notifcacion"] = new Notification { Message = "El canal de ingreso fue editado correctamente", Title = "Éxito", Type = Entidades.Type.Success };
             return RedirectToAction("Index");
         }
         
         [Authorize(Roles = "Master, Admin")]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteConfirmed(Guid id)
         {
             CanalDeIngreso canalDeIngreso = db.CanalDeIngresoes.Find(id);
+            if (canalDeIngreso == null)
+            {
+                return HttpNotFound();
+            }
+            if (db.Socios.Any(x => x.CanalDeIngresoId.Equals(id)))
+            {
+                return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
+            }
             db.CanalDeIngresoes.Remove(canalDeIngreso);
             db.SaveChanges();
             TempData["Notifcacion"] = new Notification { Message = "El canal de ingreso fue eliminado correctamente", Title = "Éxito", Type = Entidades.Type.Success };

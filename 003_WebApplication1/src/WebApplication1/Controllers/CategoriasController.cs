@@ -86,9 +86,18 @@ namespace WebApplication1.Controllers
 
         [Authorize(Roles = "Master, Admin")]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteConfirmed(Guid id)
         {
             Categoria categoria = db.Categorias.Find(id);
+            if (categoria == null)
+            {
+                return HttpNotFound();
+            }
+            if (EsCategoriaBasica(id) || db.Socios.Any(x => x.CategoriaId.Equals(id)))
+            {
+                return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
+            }
             db.Categorias.Remove(categoria);
             db.SaveChanges();
             TempData["Notifcacion"] = new Notification { Message = "La categoría fue eliminada correctamente", Title = "Éxito", Type = Entidades.Type.Success };

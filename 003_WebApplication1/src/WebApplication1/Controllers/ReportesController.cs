@@ -66,13 +66,13 @@ namespace WebApplication1.Controllers
         public ActionResult DescargarReporteSocios()
         {
             var result = ReportesServices.GenerateReporteSocios();
-            return File(result, ".application/vnd.ms-excel", "ReporteSocios_" + DateTime.Now.ToShortDateString() + ".xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "ReporteSocios_" + DateTime.Now.ToShortDateString() + ".xlsx");
         }
 
         public ActionResult DescargarReporteRedPagosExcel()
         {
             var result = ReportesServices.GenerateReporteRedPagosExcel();
-            return File(result, ".application/vnd.ms-excel", "ReporteSocios_" + DateTime.Now.ToShortDateString() + ".xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "ReporteSocios_" + DateTime.Now.ToShortDateString() + ".xlsx");
         }
 
         public ActionResult DescargarReporteRedPagosTxt()
@@ -91,13 +91,13 @@ namespace WebApplication1.Controllers
         public ActionResult DescargarReporteRecibosCobradorAntiguo()
         {
             var result = ReportesServices.GenerateReporteRecibosCobrador(true);
-            return File(result, ".application/vnd.ms-excel", "Recibos para cobrador " + DateTime.Now.ToShortDateString() + " (Antiguo).xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Recibos para cobrador " + DateTime.Now.ToShortDateString() + " (Antiguo).xlsx");
         }
 
         public ActionResult DescargarReporteRecibosCobradorNuevo()
         {
             var result = ReportesServices.GenerateReporteRecibosCobrador(false);
-            return File(result, ".application/vnd.ms-excel", "Recibos para cobrador " + DateTime.Now.ToShortDateString() + " (Nuevo).xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Recibos para cobrador " + DateTime.Now.ToShortDateString() + " (Nuevo).xlsx");
         }
         #endregion
         [Authorize(Roles = "Master")]
@@ -117,13 +117,13 @@ namespace WebApplication1.Controllers
             var categoriaId = new Guid(categoriaIdstr);
 
             var result = ReportesServices.GenerateReporteSociosDinamico(antiguedadDeuda, montoDeuda, estadoSocio, categoriaId, canalId, formaDePagoFiltro, medioDePagoFiltro, carnetImpresoFiltro, interiorFiltro, columnas);
-            return File(result, ".application/vnd.ms-excel", "ReporteSocios_ " + DateTime.Now.ToShortDateString() + ".xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "ReporteSocios_ " + DateTime.Now.ToShortDateString() + ".xlsx");
         }
 
         public ActionResult DescargarReporteSociosVitalicios(int ano)
         {
             var result = ReportesServices.GenerateReporteSociosVitalicios(ano);
-            return File(result, ".application/vnd.ms-excel", "Vitalicios_" + ano + ".xlsx");
+            return File(result, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Vitalicios_" + ano + ".xlsx");
         }
 
     }

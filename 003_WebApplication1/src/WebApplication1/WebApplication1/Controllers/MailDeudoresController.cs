@@ -24,6 +24,8 @@ namespace WebApplication1.Controllers
             return View(mailView);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult GenerateEmails(Guid id)
         {
             try
@@ -52,6 +54,8 @@ namespace WebApplication1.Controllers
                 JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult SendEmail(Guid id)
         {
             // Testing
@@ -116,6 +120,8 @@ namespace WebApplication1.Controllers
             return Json(new {success = status}, JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult SendAllEmail(Guid id)
         {
             // Testing
@@ -143,6 +149,8 @@ namespace WebApplication1.Controllers
             }
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult CancelEmail(Guid id)
         {
             MailDeudoresServices.Cancel(id);
@@ -155,6 +163,8 @@ namespace WebApplication1.Controllers
             return Json(new {success = true}, JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult CancelAllEmail(Guid id)
         {
             try

@@ -71,6 +71,8 @@ namespace WebApplication1.Controllers
         #endregion
 
         #region Delete
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string id)
         {
             bool valido = UsuariosServices.Delete(id);
@@ -87,6 +89,8 @@ namespace WebApplication1.Controllers
 
 
         #region Habilitar
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Habilitar(string id)
         {
             bool valido = UsuariosServices.Habilitar(id);
@@ -103,6 +107,8 @@ namespace WebApplication1.Controllers
 
 
         #region CambiarRoles
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult CambiarRol(string id, string rol)
         {
             bool valido = UsuariosServices.CambiarRol(id, rol);
@@ -120,6 +126,8 @@ namespace WebApplication1.Controllers
 
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Suspender(string id)
         {
             bool valido = UsuariosServices.Suspender(id);
