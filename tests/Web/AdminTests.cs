@@ -119,7 +119,7 @@ namespace Tests
             ControllerHarness.Create(new FechasController()).Edit(new Fecha { Id = fecha.Id, Nombre = "Clásico 2", Dia = dia.AddDays(1), MultiplicadorPuntos = 1.5 });
             Assert.Equal(dia.AddDays(1), Leer(db => db.Fechas.Find(fecha.Id).Dia));
 
-            Assert.False(Success(ControllerHarness.Create(new FechasController()).Delete(fecha.Id)));
+            Assert.True(Success(ControllerHarness.Create(new FechasController()).Delete(fecha.Id)));
             Assert.Empty(Leer(db => db.Fechas.ToList()));
         }
 
@@ -297,7 +297,7 @@ namespace Tests
 
             Acceso(Socio(Activo), b.Id);
             var r = ControllerHarness.Create(new FechasController()).Delete(b.Id);
-            Assert.True(Success(r));
+            Assert.False(Success(r));
             Assert.Equal("No se puede borrar una fecha con accesos asociados.", Prop(((JsonResult)r).Data, "message"));
         }
 

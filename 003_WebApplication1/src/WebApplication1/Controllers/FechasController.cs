@@ -101,15 +101,15 @@ namespace WebApplication1.Controllers
             {
                     _fechaServices.Borrar(id);
                     TempData["Notifcacion"] = new Notification { Message = "La fecha fue eliminada correctamente", Title = "Éxito", Type = Type.info };
-                    return Json(new { success = false });
+                    return Json(new { success = true });
             }
             catch (ReglaDeNegocioException e)
             {
-                return Json(new { success = true, message = e.Mensaje });
+                return Json(new { success = false, message = e.Mensaje });
             }
             catch (Exception)
             {
-                return Json(new { success = true });
+                return Json(new { success = false });
             }
         }
     }
