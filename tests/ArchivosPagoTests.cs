@@ -59,9 +59,9 @@ namespace Tests
         public void Oca_GeneradoYRespondidoConRebotesMarcaPagos()
         {
             var paga = Socio(Activo, MediosDePago.OCA);
-            var rebota = Socio(Activo, MediosDePago.OCA);
+            var rebota = Socio(Activo, MediosDePago.OCA, cambios: s => s.Interior = true);
             var r1 = Recibo(paga, 500, DateTime.Now);
-            var r2 = Recibo(rebota, 500, DateTime.Now);
+            var r2 = Recibo(rebota, 250.5, DateTime.Now); // con centésimos: el archivo lleva la parte entera
 
             byte[] archivoSocios, archivoRecibos;
             Assert.Equal(0, new RecibosServices().GenerateArchivosOCA(out archivoSocios, out archivoRecibos, Ruta("OCARecibos.prn"), Ruta("OCASocios.prn")));

@@ -219,6 +219,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ConvertirRecibo_PartidoAntesDeLaCorridaDelMesLaCorridaFacturaEsteMes()
+        {
+            var socio = Socio(Activo, MediosDePago.Visa, FormaDePago.Anual, cambios: s => s.FechaProximoPago = Hoy.AddMonths(9));
+            var anual = Recibo(socio, 6000, Hoy.AddMonths(-3), forma: FormaDePago.Anual);
+
+            Guid socioId;
+            int pagados;
+            Assert.Equal(0, new RecibosServices().ConvertirRecibo(anual.ReciboId, FormaDePago.Mensual, EsUsuarioExterno.No, out socioId, "test", out pagados));
+
+            Assert.Equal(new[] { -3, -2, -1 }.Select(m => Hoy.AddMonths(m).Month), Recibos(socio.SocioID).Select(x => x.Mes));
+            Assert.True(MismoMes(Hoy, LeerSocio(socio.SocioID).FechaProximoPago));
+        }
+
+        [Fact]
         public void ConvertirRecibo_UsuarioExternoUneMensualEnAnual()
         {
             var socio = Socio(Suscriptor, MediosDePago.OCA, cambios: s => s.Interior = true);

@@ -181,6 +181,9 @@ namespace Tests
                 new[] { cs.GetCadete(), cs.GetCadetePago(), cs.GetSuscriptor(), cs.GetActivo(), cs.GetVitalicio(), cs.GetVitalicioPago(), cs.GetPresidenteHonorarioPago() }.Select(x => x.CategoriaId));
             Assert.Equal(Guid.Empty, cs.GetCategoriaId("no existe"));
             Assert.Null(cs.GetCategoria("no existe"));
+
+            var hoja = new XSSFWorkbook(new MemoryStream(ExcelExporter.ExcelExport("Hoja1", new object[0], null))).GetSheetAt(0);
+            Assert.Equal(new object[] { "Hoja1", 0 }, new object[] { hoja.SheetName, hoja.PhysicalNumberOfRows }); // sin encabezados ni datos: hoja vacía
         }
     }
 }

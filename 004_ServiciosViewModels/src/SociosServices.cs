@@ -441,7 +441,7 @@ namespace Servicios
         public bool ExisteCiEnSistema(string ci)
         {
             string ciNormalizado = ci.TrimStart('0');
-            return db.Socios.Any(x => x.Ci.ToLower() == ciNormalizado.ToLower());
+            return db.Socios.Any(x => x.Ci.ToLower() == ciNormalizado.ToLower() || x.Ci.ToLower() == ci.ToLower());
         }
 
         public int EditarSaldoSocio(SaldoSocioVM model, string userName)
@@ -587,14 +587,15 @@ namespace Servicios
     "<DeviceInfo>" +
     "<OutputFormat>PDF</OutputFormat>" +
     "</DeviceInfo>";
-            renderedBytes = report.Render(
-                reportType,
-                deviceInfo,
-                out mimeType,
-                out encoding,
-                out extension,
-                out streams,
-                out warnings);
+            using (report)
+                renderedBytes = report.Render(
+                    reportType,
+                    deviceInfo,
+                    out mimeType,
+                    out encoding,
+                    out extension,
+                    out streams,
+                    out warnings);
         }
     }
 }

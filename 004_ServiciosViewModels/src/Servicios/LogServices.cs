@@ -63,7 +63,10 @@ namespace Servicios
         public byte[] GetLogFile(string folder, string filename)
         {
             LogManager.Flush();
-            using (var fs = new FileStream(Path.Combine(LogsFolder, folder, filename), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            var path = Path.GetFullPath(Path.Combine(LogsFolder, folder, filename));
+            if (!path.StartsWith(Path.GetFullPath(LogsFolder) + Path.DirectorySeparatorChar))
+                throw new UnauthorizedAccessException("El archivo no está en la carpeta de logs: " + folder + "/" + filename);
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var ms = new MemoryStream())
             {
                 fs.CopyTo(ms);

@@ -289,8 +289,8 @@ namespace Servicios
             var data = socios.Select(x => new DataCobrador
             {
                 NroSocio = x.NroSocio.ToString(),
-                Nombre = x.Nombre + (string.IsNullOrWhiteSpace(x.SegundoNombre) ? "" : x.SegundoNombre),
-                Apellido = x.Apellido + (string.IsNullOrWhiteSpace(x.SegundoApellido) ? "" : x.SegundoApellido),
+                Nombre = x.Nombre + (string.IsNullOrWhiteSpace(x.SegundoNombre) ? "" : " " + x.SegundoNombre),
+                Apellido = x.Apellido + (string.IsNullOrWhiteSpace(x.SegundoApellido) ? "" : " " + x.SegundoApellido),
                 Documento = x.Ci,
                 Direccion = x.Direccion,
                 FormaDePago = x.FormaDePago.ToFriendlyString(),

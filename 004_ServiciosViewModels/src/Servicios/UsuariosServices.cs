@@ -132,8 +132,9 @@ namespace Servicios
                 db.SaveChanges();
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                this.LogServices.Log(e);
                 return false;
             }
         }

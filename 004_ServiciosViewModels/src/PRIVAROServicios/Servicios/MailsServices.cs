@@ -26,7 +26,9 @@ namespace Servicios
             smtp.Port = int.Parse(System.Configuration.ConfigurationManager.AppSettings["HostMailPort"]); ;
             smtp.EnableSsl = true;
             smtp.Host = System.Configuration.ConfigurationManager.AppSettings["HostMail"];
-            smtp.Send(correo);
+            using (correo)
+            using (smtp)
+                smtp.Send(correo);
         }
         public void EnviarCorreoReseteoPass(string email, string pass)
         {
@@ -47,7 +49,9 @@ namespace Servicios
             smtp.Port = int.Parse(System.Configuration.ConfigurationManager.AppSettings["HostMailPort"]); ;
             smtp.EnableSsl = true;
             smtp.Host = System.Configuration.ConfigurationManager.AppSettings["HostMail"];
-            smtp.Send(correo);
+            using (correo)
+            using (smtp)
+                smtp.Send(correo);
         }
         public void EnviarCorreoDeuda(string content, string subject, string emailSocio)
         {
@@ -68,7 +72,9 @@ namespace Servicios
             smtp.Port = int.Parse(System.Configuration.ConfigurationManager.AppSettings["HostMailDeudaPort"]);
             smtp.EnableSsl = true;
             smtp.Host = System.Configuration.ConfigurationManager.AppSettings["HostMailDeuda"];
-            smtp.Send(correo);
+            using (correo)
+            using (smtp)
+                smtp.Send(correo);
         }
     }
 }

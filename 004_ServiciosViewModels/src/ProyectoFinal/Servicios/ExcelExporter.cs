@@ -35,7 +35,7 @@ namespace Servicios
             else
             {
                 int i = 1;
-                foreach (var propertyInfo in data.ElementAt(0).GetType().GetProperties())
+                foreach (var propertyInfo in data.Take(1).SelectMany(x => x.GetType().GetProperties()))
                 {
                     worksheet.Cells[1, i].Value = propertyInfo.Name;
                     if (usarEstilos)
@@ -49,7 +49,7 @@ namespace Servicios
                     i++;
                 }
 
-                colCount = i;
+                colCount = i - 1;
             }
             int j = 2;
             foreach (var expando in data)

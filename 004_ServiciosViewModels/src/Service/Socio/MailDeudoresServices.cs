@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 
 namespace Servicios
@@ -235,7 +236,7 @@ namespace Servicios
             if (model != null)
             {
                 string masInformacion = (model.Estado == EstadoMailDeuda.REBOTADO) ? "&nbsp;<span style='color:red;'>(" + model.MotivoRebote + ")</span>" : "";
-                result.Title = $"Mail para: <a href=/socios/details/{model.SocioId} target='_blank'>{model.Socio.Nombre } { model.Socio.Apellido}</a>" + masInformacion;
+                result.Title = $"Mail para: <a href=/socios/details/{model.SocioId} target='_blank'>{WebUtility.HtmlEncode(model.Socio.Nombre)} {WebUtility.HtmlEncode(model.Socio.Apellido)}</a>" + masInformacion;
                 result.Content = GenerateMailContent(model.Socio, model.DefinicionMailDeudores);
             }
 
@@ -325,8 +326,9 @@ namespace Servicios
                 db.SaveChanges();
                 return 0;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogServices.Log(e);
                 var model = db.MailsDeuda.First(x => x.Id == id);
 
                 model.Estado = EstadoMailDeuda.REBOTADO;
@@ -483,16 +485,16 @@ namespace Servicios
             {
                 if (header.IncluirNombre == MailDeudoresIncluirNombre.NOMBRE)
                 {
-                    content += model.Nombre + " ";
+                    content += WebUtility.HtmlEncode(model.Nombre) + " ";
                 }
                 else if (header.IncluirNombre == MailDeudoresIncluirNombre.APELLIDO)
                 {
-                    content += model.Apellido + " ";
+                    content += WebUtility.HtmlEncode(model.Apellido) + " ";
 
                 }
                 else if (header.IncluirNombre == MailDeudoresIncluirNombre.NOMBRE_Y_APELLIDO)
                 {
-                    content += model.Nombre + " " + model.Apellido + " ";
+                    content += WebUtility.HtmlEncode(model.Nombre) + " " + WebUtility.HtmlEncode(model.Apellido) + " ";
                 }
             }
             if (!String.IsNullOrEmpty(header.Subfix))

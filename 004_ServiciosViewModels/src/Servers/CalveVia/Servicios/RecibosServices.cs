@@ -650,7 +650,7 @@ namespace Servicios
             string primeraParteString = AjustarIntToSting(primeraParte, 13);
 
             double d = numero * 100;
-            int segundaParte = (int)d;
+            int segundaParte = (int)Math.Round(d);
             string segundaParteString = AjustarIntToSting(segundaParte, 2);
 
             return primeraParteString + segundaParteString;
@@ -662,7 +662,7 @@ namespace Servicios
             string primeraParteString = AjustarIntToSting(primeraParte, 7);
 
             double d = numero * 100;
-            int segundaParte = (int)d;
+            int segundaParte = (int)Math.Round(d);
             string segundaParteString = AjustarIntToSting(segundaParte, 2);
 
             return primeraParteString + segundaParteString;
@@ -1016,7 +1016,7 @@ namespace Servicios
                     string nroRecibo = RecibosServices.QuitarCerosPrincipio(l.Substring(74, 20));
                     int tempRecibo = int.Parse(nroRecibo);
                     var recibo = socio.Recibos.FirstOrDefault(x => x.NroRecibo == tempRecibo);
-                    if ((recibo == null) || (recibo.Monto != importe))
+                    if ((recibo == null) || (Math.Abs(recibo.Monto - importe) > 1))
                     {
                         return null;
                     }
@@ -1213,7 +1213,9 @@ namespace Servicios
                 var logMessages = new List<string>();
                 var marcarCobrado = new List<Recibo>();
 
-                IWorkbook wb = WorkbookFactory.Create(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                IWorkbook wb;
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    wb = WorkbookFactory.Create(stream);
                 var sheet = wb.GetSheetAt(0);
                 var row = 1;
                 var fila = sheet.GetRow(row);
@@ -1609,7 +1611,7 @@ namespace Servicios
 
                 fecha = fecha.AddMonths(gap);
             }
-            if (fecha.CompararMesesFechas(DateTime.Now) == 1)
+            if (fecha.CompararMesesFechas(DateTime.Now) == 1 || (i < cantRecibosAGenerar && !YaSeCorrioGeneracionDeRecibosEsteMes))
             {
                 socio.FechaProximoPago = fecha;
             }
@@ -1792,8 +1794,9 @@ namespace Servicios
                 }
                 return -1;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogServices.Log(e);
                 return -1;
             }
         }
@@ -1822,7 +1825,8 @@ namespace Servicios
             string deviceInfo = "<DeviceInfo>" + "<OutputFormat>PDF</OutputFormat>" + "</DeviceInfo>";
             Warning[] warnings;
             string[] streams;
-            renderedBytes = lr.Render(reportType, deviceInfo, out mimeType, out encoding, out fileNameExtension, out streams, out warnings);
+            using (lr)
+                renderedBytes = lr.Render(reportType, deviceInfo, out mimeType, out encoding, out fileNameExtension, out streams, out warnings);
         }
     }
 }

@@ -69,7 +69,9 @@ namespace Servicios
             var entidadesExcluidos = Db.Excluidos.Select(c => c);
             Db.Excluidos.RemoveRange(entidadesExcluidos);
 
-            var wb = WorkbookFactory.Create(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            IWorkbook wb;
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                wb = WorkbookFactory.Create(stream);
 
             var sheet = wb.GetSheetAt(0);
 

@@ -24,8 +24,9 @@ namespace Servicios
                 
                 return true;
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                new LogServices().Log(e);
                 return false;
             }
             

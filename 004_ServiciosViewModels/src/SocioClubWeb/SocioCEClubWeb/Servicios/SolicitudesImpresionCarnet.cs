@@ -45,8 +45,9 @@ namespace Servicios
                 name = $"{solicitud.Socio.Nombre}." +
                        $"{solicitud.UrlFoto.Split('/').Last().Split('.').Last()}";
 
-                var wc = new System.Net.WebClient();
-                var imageBytes = wc.DownloadData(solicitud.UrlFoto);
+                byte[] imageBytes;
+                using (var wc = new System.Net.WebClient())
+                    imageBytes = wc.DownloadData(solicitud.UrlFoto);
                 contentType = ImageHelper.GetContentType(imageBytes);
                 return imageBytes;
             }
