@@ -1535,7 +1535,6 @@ namespace WebApplication1.Controllers
                     //Obtener un cropped image
                     var rectan = new Rectangle(x1, y1, w, h);
                     using (var croppedImage = ImageHelper.CropImage(original, rectan))
-
                     //Obtener imagen con el tamaño original
                     using (var resizedImage = ImageHelper.ResizeImage(croppedImage, resultWidthPx,
                         resultHeightPx))
