@@ -134,10 +134,10 @@ namespace ControlDeAccesoWCF
             using (var context = new ApplicationDbContext())
             {
                 List<CA_Socio> lista = new List<CA_Socio>();
-                var metadatosSocios = context.Socios.Include(x => x.Recibos).ToList();
+                var socios = context.Socios.Include(x => x.Recibos).ToList();
                 var parametros = context.Parametros.First();
 
-                System.Threading.Tasks.Parallel.ForEach(metadatosSocios, x =>
+                System.Threading.Tasks.Parallel.ForEach(socios, x =>
                 {
                     var socio = new CA_Socio()
                     {
@@ -208,8 +208,6 @@ namespace ControlDeAccesoWCF
 
         public void EnviarAccesosAuf(IEnumerable<CA_AccesoAuf> accesos, Guid fechaId)
         {
-            var servicioAcceso = new AccesoServices();
-
             try
             {
                 using (var context = new ApplicationDbContext())
@@ -231,8 +229,8 @@ namespace ControlDeAccesoWCF
                                 Acceso = acceso.AccesoResult,
                                 Carne = acceso.Carne,
                                 Equipo = ObtenerEquipo(acceso),
-                                Cargo = ObtnerCargo(acceso),
-                                CategoriaCarnet = ObtnerCategoriaCarnet(acceso)
+                                Cargo = ObtenerCargo(acceso),
+                                CategoriaCarnet = ObtenerCategoriaCarnet(acceso)
                             });
                         }
                     }
@@ -285,15 +283,15 @@ namespace ControlDeAccesoWCF
                     //Si el socio tiene carnet Interior limita la cantidad de accesos según el parámetro
                     if (recibo.Socio.Interior)
                     {
-                        int cantidadMximaDeAccesos = parametro.CantidadMaximaAccesosSocioInterior;
-                        using (var cnt = new ApplicationDbContext())
+                        int cantidadMaximaDeAccesos = parametro.CantidadMaximaAccesosSocioInterior;
+                        using (var context = new ApplicationDbContext())
                         {
                             DateTime fechaDesde = new DateTime(DateTime.Now.Year, 1, 1);
                             DateTime fechaHasta = new DateTime(DateTime.Now.Year + 1, 1, 1);
-                            int accesosDelSocio = cnt.Accesos.Count(a => a.SocioId == recibo.SocioId &&
+                            int accesosDelSocio = context.Accesos.Count(a => a.SocioId == recibo.SocioId &&
                                 a.FehcaAcceso >= fechaDesde && a.FehcaAcceso < fechaHasta);
 
-                            if (accesosDelSocio >= cantidadMximaDeAccesos)
+                            if (accesosDelSocio >= cantidadMaximaDeAccesos)
                                 return CA_AccesoResult.NoHabilitadoSocioInterior;
                         }
                     }
@@ -331,12 +329,12 @@ namespace ControlDeAccesoWCF
             }
         }
 
-        private string ObtnerCategoriaCarnet(CA_AccesoAuf acceso)
+        private string ObtenerCategoriaCarnet(CA_AccesoAuf acceso)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["CategoriasCsvFilePath"]);
             var lineas = File.ReadLines(path).Select(x => x.Split(';')[1].ToLower());
 
-            string cargo = ObtnerCargo(acceso).ToLower();
+            string cargo = ObtenerCargo(acceso).ToLower();
             string carnet = acceso.Carne.ToLower();
             int lastIndexOfCargo = cargo.Length == 0 ? 0 : carnet.LastIndexOf(cargo);
             string carnetSinCargo = carnet.Substring(lastIndexOfCargo + cargo.Length);
@@ -349,7 +347,7 @@ namespace ControlDeAccesoWCF
             return result == null ? string.Empty : result.ToUpper();
         }
 
-        private string ObtnerCargo(CA_AccesoAuf acceso)
+        private string ObtenerCargo(CA_AccesoAuf acceso)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["CargosCsvFilePath"]);
             var lineas = File.ReadLines(path).Select(x => x.Split(';')[1].ToLower());
