@@ -178,7 +178,7 @@ namespace Tests
                 new ModelBindingContext { ModelMetadata = ModelMetadataProviders.Current.GetMetadataForType(null, typeof(FiltrosSociosRewards)) });
             var respuesta = (DataTablesResponse)((JsonResult)dt.DataTables(pedido)).Data;
             var fila = respuesta.data.Cast<object>().Single();
-            Assert.Equal(new object[] { 3, 1, ana.SocioID, 25 }, new[] { respuesta.draw, respuesta.recordsFiltered, Prop(fila, "id"), Prop(fila, "y") });
+            Assert.Equal(new object[] { 3, 1, ana.SocioID, 25 }, new[] { respuesta.draw, respuesta.recordsFiltered, Prop(fila, "id"), Prop(fila, "puntos") });
             Assert.NotEqual(inactivo.SocioID, Prop(fila, "id"));
 
             var socio = (Socio)((ViewResult)ControllerHarness.Create(new RewardsController()).Details(ana.SocioID)).Model;

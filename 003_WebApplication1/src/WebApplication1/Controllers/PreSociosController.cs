@@ -55,8 +55,7 @@ namespace WebApplication1.Controllers
                 }
             }
             var preSocios = parsedPreSocios.Skip(filtersModel.Start).Take(filtersModel.Length);
-            var result = Json(new DataTablesResponse(filtersModel.Draw, preSocios, parsedPreSocios.Count(), _db.PreSocios.Count()), JsonRequestBehavior.AllowGet);
-            return (result);
+            return Json(new DataTablesResponse(filtersModel.Draw, preSocios, parsedPreSocios.Count(), _db.PreSocios.Count()), JsonRequestBehavior.AllowGet);
         } 
         #endregion
 

@@ -87,11 +87,11 @@ namespace WebApplication1.Controllers
                     };
                     return RedirectToAction("Recibos", new { id = model.SocioId});
                 }
-                catch (ReglaDeNegocioException ronex)
+                catch (ReglaDeNegocioException e)
                 {
                     TempData["Notifcacion"] = new Entidades.Notification
                     {
-                        Message = ronex.Mensaje,
+                        Message = e.Mensaje,
                         Title = "Error",
                         Type = Entidades.Type.ERROR
                     };
@@ -134,11 +134,11 @@ namespace WebApplication1.Controllers
                     };
                     return RedirectToAction("Recibos", new { id = model.SocioId });
                 }
-                catch (ReglaDeNegocioException ronex)
+                catch (ReglaDeNegocioException e)
                 {
                     TempData["Notifcacion"] = new Entidades.Notification
                     {
-                        Message = ronex.Mensaje,
+                        Message = e.Mensaje,
                         Title = "Error",
                         Type = Entidades.Type.ERROR
                     };
@@ -197,8 +197,8 @@ namespace WebApplication1.Controllers
             source = source.Where
             (
                 x =>
-                (int)requestModel.EstadoSocio == -1 ||
-                ((int)requestModel.EstadoSocio == 1 ? x.Activo : !x.Activo)
+                requestModel.EstadoSocio == EstadoSocio.Todos ||
+                (requestModel.EstadoSocio == EstadoSocio.Activo ? x.Activo : !x.Activo)
             );
             if (requestModel.CategoriaId != Guid.Empty)
             {
@@ -208,13 +208,13 @@ namespace WebApplication1.Controllers
             {
                 source = source.Where(x => x.CanalDeIngresoId == requestModel.CanalId);
             }
-            if ((int)requestModel.FormaDePago != -1)
+            if (requestModel.FormaDePago != FormaDePago.Todos)
             {
-                source = source.Where(x => (int)x.FormaDePago == (int)requestModel.FormaDePago);
+                source = source.Where(x => x.FormaDePago == requestModel.FormaDePago);
             }
-            if ((int)requestModel.MediosDePago != -1)
+            if (requestModel.MediosDePago != MediosDePago.Todos)
             {
-                source = source.Where(x => (int)x.MedioDePago == (int)requestModel.MediosDePago);
+                source = source.Where(x => x.MedioDePago == requestModel.MediosDePago);
             }
             if (requestModel.CarnetImpreso != -1)
             {

@@ -57,16 +57,15 @@ namespace WebApplication1.Controllers
             var displayList = socios.Skip(requestModel.Start).Take(requestModel.Length).ToList();
 
 
-            var result = Json(new DataTablesResponse(requestModel.Draw, displayList.Select(x => new
+            return Json(new DataTablesResponse(requestModel.Draw, displayList.Select(x => new
             {
                 numero = x.NroSocio,
                 Ci = x.Ci,
                 nombre = x.Nombre,
                 apellido = x.Apellido,
-                y = x.TotalPremios(),
+                puntos = x.TotalPremios(),
                 id = x.SocioID
             }), socios.Count(), _rewardsServices.ObtenerListado().Count()), JsonRequestBehavior.AllowGet);
-            return (result);
         }
         #endregion
 
