@@ -92,12 +92,12 @@ namespace WebApplication1.Controllers
 
         public ActionResult DownloadPicture(Guid id)
         {
-            string prefijoNombreFoto;
+            string nombreFoto;
             System.Drawing.Imaging.ImageFormat imageFormat;
-            var imageToDisplay = SolicitudesImpresionCarnetServices.DownloadPicture(id, out prefijoNombreFoto, out imageFormat);
+            var imageToDisplay = SolicitudesImpresionCarnetServices.DownloadPicture(id, out nombreFoto, out imageFormat);
             //se paso la logica de descarga de la imagen del socio a la capa de servicios
-            string file = imageFormat.ToString().ToUpper();
-            return File(imageToDisplay, "image/" + file,prefijoNombreFoto);
+            string formato = imageFormat.ToString().ToUpper();
+            return File(imageToDisplay, "image/" + formato,nombreFoto);
         }
 
         public ActionResult DescargarArchivoManual()

@@ -44,12 +44,12 @@ namespace WebApplication1.Controllers
             {
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
             }
-            Recibo socio = RecibosServices.GetRecibo(id.Value);
-            if (socio == null)
+            Recibo recibo = RecibosServices.GetRecibo(id.Value);
+            if (recibo == null)
             {
                 return HttpNotFound();
             }
-            return View(socio);
+            return View(recibo);
         }
 
         [Authorize(Roles = "Master, Admin, Contador, Auxiliar")]
@@ -89,24 +89,24 @@ namespace WebApplication1.Controllers
         [Authorize(Roles = "Master, Admin, Contador, Auxiliar")]
         public ActionResult DescargarArchivoOCA()
         {
-            byte[] archivo1, archivo2;
-            var strNombreArchivo1 = Server.MapPath(ConfigurationManager.AppSettings["OutPutFolder"]) + ConfigurationManager.AppSettings["ArchivoOCARecibos"];
-            var strNombreArchivo2 = Server.MapPath(ConfigurationManager.AppSettings["OutPutFolder"]) + ConfigurationManager.AppSettings["ArchivoOCASocios"];
-            int debenHaberArchivos = RecibosServices.GenerateArchivosOCA(out archivo1, out archivo2, strNombreArchivo1, strNombreArchivo2);
+            byte[] archivoSocios, archivoRecibos;
+            var strNombreArchivoRecibos = Server.MapPath(ConfigurationManager.AppSettings["OutPutFolder"]) + ConfigurationManager.AppSettings["ArchivoOCARecibos"];
+            var strNombreArchivoSocios = Server.MapPath(ConfigurationManager.AppSettings["OutPutFolder"]) + ConfigurationManager.AppSettings["ArchivoOCASocios"];
+            int resultado = RecibosServices.GenerateArchivosOCA(out archivoSocios, out archivoRecibos, strNombreArchivoRecibos, strNombreArchivoSocios);
 
-            if (debenHaberArchivos != 1)
+            if (resultado != 1)
             {
                 var outputStream = new MemoryStream();
                 using (var zip = new ZipFile())
                 {
-                    if (debenHaberArchivos != 2)
+                    if (resultado != 2)
                     {
-                        zip.AddEntry(ConfigurationManager.AppSettings["ArchivoOCASocios"], archivo1);
+                        zip.AddEntry(ConfigurationManager.AppSettings["ArchivoOCASocios"], archivoSocios);
                     }
 
-                    if (debenHaberArchivos != 3)
+                    if (resultado != 3)
                     {
-                        zip.AddEntry(ConfigurationManager.AppSettings["ArchivoOCARecibos"], archivo2);
+                        zip.AddEntry(ConfigurationManager.AppSettings["ArchivoOCARecibos"], archivoRecibos);
                     }
                     
                     zip.Save(outputStream);
@@ -402,8 +402,8 @@ namespace WebApplication1.Controllers
         public ActionResult ProcesarArchivosOCA(int i = 0)
         {
             var user = User.Identity.Name;
-            string path1 = Server.MapPath(ConfigurationManager.AppSettings["tempFolder"]) + ConfigurationManager.AppSettings["ArchivoOCARecibos"];
-            string path2 = Server.MapPath(ConfigurationManager.AppSettings["tempFolder"]) + ConfigurationManager.AppSettings["ArchivoOCARebotes"];
+            string pathRecibos = Server.MapPath(ConfigurationManager.AppSettings["tempFolder"]) + ConfigurationManager.AppSettings["ArchivoOCARecibos"];
+            string pathRebotes = Server.MapPath(ConfigurationManager.AppSettings["tempFolder"]) + ConfigurationManager.AppSettings["ArchivoOCARebotes"];
             var recibosAEliminar = new List<Guid>();
 
             HttpPostedFileBase filePosted = Request.Files["fileOCA"];
@@ -418,11 +418,11 @@ namespace WebApplication1.Controllers
                 return View();
             }
                 
-            HttpPostedFileBase file2 = Request.Files["fileOCARebotes"];
-            if (file2 != null && file2.ContentLength > 0)
+            HttpPostedFileBase fileRebotes = Request.Files["fileOCARebotes"];
+            if (fileRebotes != null && fileRebotes.ContentLength > 0)
             {
-                file2.SaveAs(path2);
-                recibosAEliminar = RecibosServices.CargarRebotesOCA(path2, user);
+                fileRebotes.SaveAs(pathRebotes);
+                recibosAEliminar = RecibosServices.CargarRebotesOCA(pathRebotes, user);
 
                 if (recibosAEliminar == null)
                 {
@@ -431,10 +431,10 @@ namespace WebApplication1.Controllers
                 }
             }
 
-            filePosted.SaveAs(path1);
+            filePosted.SaveAs(pathRecibos);
 
             
-            var result = RecibosServices.ProcesarArchivosOCA(recibosAEliminar, path1, user);
+            var result = RecibosServices.ProcesarArchivosOCA(recibosAEliminar, pathRecibos, user);
             if (result != 0)
             {
                 TempData["Notifcacion"] = new Notification { Message = "Archivo no válido", Title = "Error", Type = Type.error };
@@ -641,25 +641,25 @@ namespace WebApplication1.Controllers
         [Authorize(Roles = "Master, Admin, Contador")]
         public ActionResult GetModalConvertirPerioricidad(Guid ReciboId)
         {
-            var s = RecibosServices.GetRecibo(ReciboId);
-            return PartialView("_ModalConvertirPerioricidad", s);
+            var recibo = RecibosServices.GetRecibo(ReciboId);
+            return PartialView("_ModalConvertirPerioricidad", recibo);
         }
 
         [Authorize(Roles = "Master, Admin, Contador, Externo")]
         public ActionResult GetModalConvertirPerioricidadUsuarioExterno(Guid ReciboId)
         {
-            var s = RecibosServices.GetRecibo(ReciboId);
-            return PartialView("_ModalConvertirPerioricidadUsuarioExterno", s);
+            var recibo = RecibosServices.GetRecibo(ReciboId);
+            return PartialView("_ModalConvertirPerioricidadUsuarioExterno", recibo);
         }
 
         [Authorize(Roles = "Master, Admin, Contador, Auxiliar")]
         public FileContentResult Imprimir(Guid id)
         {
             byte[] pdfArray;
-            string guidPDF, idRecibo;
-            RecibosServices.ImprimirRecibo(id, Server.MapPath(ConfigurationManager.AppSettings["reciboPDF"]), out pdfArray, out guidPDF, out idRecibo);
+            string mimeType, nombreArchivo;
+            RecibosServices.ImprimirRecibo(id, Server.MapPath(ConfigurationManager.AppSettings["reciboPDF"]), out pdfArray, out mimeType, out nombreArchivo);
 
-            Response.AppendHeader("Content-Disposition", "inline; filename=" + string.Format("{0}.pdf", idRecibo));
+            Response.AppendHeader("Content-Disposition", "inline; filename=" + string.Format("{0}.pdf", nombreArchivo));
             return File(pdfArray, "application/pdf");
         }
     }

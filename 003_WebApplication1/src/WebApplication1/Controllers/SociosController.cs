@@ -122,7 +122,6 @@ namespace WebApplication1.Controllers
         [Authorize(Roles = "Master, Admin, Contador, Auxiliar")]
         public ActionResult Create(Socio socio)
         {
-            ActionResult result;
             if (ModelState.IsValid)
             {
 
@@ -130,21 +129,21 @@ namespace WebApplication1.Controllers
                 int edadLimiteCadete = db.Parametros.First().EdadFinCadete;
 
                 //Sacar nuevo id para los socios
-                int Id = 1000001;
+                int nroSocio = 1000001;
 
                 if (db.Socios.Any())
                 {
-                    Id = db.Socios.Max(x => x.NroSocio);
+                    nroSocio = db.Socios.Max(x => x.NroSocio);
 
                     //Para obtener el id sin dígito
-                    Id = Id / 10;
+                    nroSocio = nroSocio / 10;
 
                     //Llamar al algoritmo para obtener dígito de control
-                    Id = NroSocio(Id + 1);
+                    nroSocio = NroSocio(nroSocio + 1);
                 }
 
                 //Setear campos del socio
-                socio.NroSocio = Id;
+                socio.NroSocio = nroSocio;
                 socio.SocioID = Guid.NewGuid();
                 socio.NroDeSocioViejo = null;
                 socio.migradoDelSistemaViejo = false;
@@ -185,8 +184,7 @@ namespace WebApplication1.Controllers
 
                         CargarViewbagsCreate();
 
-                        result = View(socio);
-                        return result;
+                        return View(socio);
                     }
                 }
                 else
@@ -216,8 +214,7 @@ namespace WebApplication1.Controllers
                     };
 
                     CargarViewbagsCreate();
-                    result = View(socio);
-                    return result;
+                    return View(socio);
                 }
 
                 socio.Activo = true;
@@ -278,8 +275,7 @@ namespace WebApplication1.Controllers
                                 Type = Entidades.Type.error
                             };
 
-                            result = View(socio);
-                            return result;
+                            return View(socio);
 
                         }
                     }
@@ -296,8 +292,7 @@ namespace WebApplication1.Controllers
                                 Type = Entidades.Type.error
                             };
 
-                            result = View(socio);
-                            return result;
+                            return View(socio);
                         }
                     }
 
@@ -313,8 +308,7 @@ namespace WebApplication1.Controllers
                         Type = Entidades.Type.error
                     };
 
-                    result = View(socio);
-                    return result;
+                    return View(socio);
                 }
 
                 socio.Email = socio.Email != null ? socio.Email.Trim() : socio.Email;
@@ -324,11 +318,10 @@ namespace WebApplication1.Controllers
                 socio.Ci = socio.Ci.TrimStart('0');
                 if (!string.IsNullOrWhiteSpace(socio.CiTitularTarjeta))
                 {
-                    var ci2 = socio.CiTitularTarjeta;
-                    ci2 = socio.CiTitularTarjeta.Replace(".", "");
-                    ci2 = ci2.Replace("-", "");
-                    ci2 = ci2.Replace("/", "");
-                    socio.CiTitularTarjeta = ci2.TrimStart('0');
+                    var ciTitular = socio.CiTitularTarjeta.Replace(".", "");
+                    ciTitular = ciTitular.Replace("-", "");
+                    ciTitular = ciTitular.Replace("/", "");
+                    socio.CiTitularTarjeta = ciTitular.TrimStart('0');
                 }
 
                 //Verificar que no esté repetido el documento
@@ -352,8 +345,7 @@ namespace WebApplication1.Controllers
                         Type = Entidades.Type.success
                     };
 
-                    result = RedirectToAction("Details", "Socios", new { id = socio.SocioID });
-                    return result;
+                    return RedirectToAction("Details", "Socios", new { id = socio.SocioID });
                 }
 
                 TempData["Notifcacion"] = new Notification()
@@ -366,8 +358,7 @@ namespace WebApplication1.Controllers
 
             CargarViewbagsCreate();
 
-            result = View(socio);
-            return result;
+            return View(socio);
         }
 
         public ActionResult Edit(Guid id)
@@ -960,7 +951,7 @@ namespace WebApplication1.Controllers
             var existeNroReferente = true;
             var mesCorrecto = true;
             var anoCorrecto = true;
-            var vencido = true;
+            var tarjetaVigente = true;
             var fechaNacimientoIsValid = true;
             var nroTarjetaValido = true;
 
@@ -989,13 +980,13 @@ namespace WebApplication1.Controllers
                     //Chequear que no esté vencida
                     if (DateTime.Now.Year > s.VtoTarjetaAno)
                     {
-                        vencido = false;
+                        tarjetaVigente = false;
                     }
                     else if (DateTime.Now.Year == s.VtoTarjetaAno)
                     {
                         if (DateTime.Now.Month > s.VtoTarjetaMes)
                         {
-                            vencido = false;
+                            tarjetaVigente = false;
                         }
                     }
 
@@ -1019,7 +1010,7 @@ namespace WebApplication1.Controllers
                     existeNroReferente = existeNroReferente,
                     mesCorrecto = mesCorrecto,
                     anoCorrecto = anoCorrecto,
-                    vencido = vencido,
+                    vencido = tarjetaVigente,
                     nroTarjetaValido = nroTarjetaValido
                 },
                 JsonRequestBehavior.AllowGet);
@@ -1033,7 +1024,7 @@ namespace WebApplication1.Controllers
             var existeNroReferente = true;
             var mesCorrecto = true;
             var anoCorrecto = true;
-            var vencido = true;
+            var tarjetaVigente = true;
             var fechaNacimientoIsValid = true;
             var nroTarjetaValido = true;
 
@@ -1063,13 +1054,13 @@ namespace WebApplication1.Controllers
                     //Chequear que no esté vencida
                     if (DateTime.Now.Year > s.VtoTarjetaAno)
                     {
-                        vencido = false;
+                        tarjetaVigente = false;
                     }
                     else if (DateTime.Now.Year == s.VtoTarjetaAno)
                     {
                         if (DateTime.Now.Month > s.VtoTarjetaMes)
                         {
-                            vencido = false;
+                            tarjetaVigente = false;
                         }
                     }
 
@@ -1094,7 +1085,7 @@ namespace WebApplication1.Controllers
                     existeNroReferente = existeNroReferente,
                     mesCorrecto = mesCorrecto,
                     anoCorrecto = anoCorrecto,
-                    vencido = vencido,
+                    vencido = tarjetaVigente,
                     nroTarjetaValido = nroTarjetaValido
                 },
                 JsonRequestBehavior.AllowGet);
@@ -1494,7 +1485,7 @@ namespace WebApplication1.Controllers
         [Authorize(Roles = "Master, Admin, Contador, Auxiliar")]
         public ActionResult EditarFoto(Guid socioId)
         {
-            var heigth = int.Parse(ConfigurationManager.AppSettings["PhotoHeightPx"]);
+            var height = int.Parse(ConfigurationManager.AppSettings["PhotoHeightPx"]);
             var width = int.Parse(ConfigurationManager.AppSettings["PhotoWidthPx"]);
 
             //Obtener nombre de la foto y pasarlo por viewbag
@@ -1508,7 +1499,7 @@ namespace WebApplication1.Controllers
                 widthFotoActual = imagen.Width;
             }
 
-            EditFotoVM model = new EditFotoVM("/Fotos/" + socio.Foto.Nombre, socio.SocioID, heigth, width, widthFotoActual);
+            EditFotoVM model = new EditFotoVM("/Fotos/" + socio.Foto.Nombre, socio.SocioID, height, width, widthFotoActual);
 
             return View(model);
 
@@ -1600,12 +1591,12 @@ namespace WebApplication1.Controllers
         public FileContentResult Imprimir(Guid id)
         {
             byte[] reportpdf;
-            string nombreSocio;
-            string nroSocio;
+            string mimeType;
+            string nombreArchivo;
 
-            SociosServices.ImprimirCarnet(id, Server.MapPath(ConfigurationManager.AppSettings["carnetPDF"]), out reportpdf, out nombreSocio, out nroSocio);
+            SociosServices.ImprimirCarnet(id, Server.MapPath(ConfigurationManager.AppSettings["carnetPDF"]), out reportpdf, out mimeType, out nombreArchivo);
 
-            Response.AppendHeader("Content-Disposition", string.Format("inline; filename={0}.pdf", nroSocio));
+            Response.AppendHeader("Content-Disposition", string.Format("inline; filename={0}.pdf", nombreArchivo));
             return File(reportpdf, "application/pdf");
         }
     }
