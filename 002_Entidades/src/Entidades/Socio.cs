@@ -330,7 +330,7 @@ namespace Entidades
             {
                 Nombre = this.Nombre + " " + this.Apellido,
                 Ci = this.Ci.Substring(0, this.Ci.Length - 1),
-                DigitioVerificador = this.Ci.Substring(this.Ci.Length - 1, 1),
+                DigitoVerificador = this.Ci.Substring(this.Ci.Length - 1, 1),
                 NroSocio = NroSocio.ToString()
             };
             return socio;
@@ -419,7 +419,7 @@ namespace Entidades
 
         public String Ci { get; set; }
 
-        public String DigitioVerificador { get; set; }
+        public String DigitoVerificador { get; set; }
 
         public String NroSocio { get; set; }
     }

@@ -271,7 +271,7 @@ namespace Servicios
             foreach (var socio in socios)
             {
                 Socio4ReporteRedPagos socio4Excel = socio.ConvertToSocio4ReporteRedPagos();
-                lineas.Add(socio4Excel.Nombre + "," + socio4Excel.Ci + "," + socio4Excel.DigitioVerificador + "," + socio4Excel.NroSocio);
+                lineas.Add(socio4Excel.Nombre + "," + socio4Excel.Ci + "," + socio4Excel.DigitoVerificador + "," + socio4Excel.NroSocio);
             }
 
             System.IO.File.WriteAllLines(path, lineas, System.Text.Encoding.UTF8);
