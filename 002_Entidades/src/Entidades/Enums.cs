@@ -6,7 +6,7 @@ namespace Entidades
 
     public enum EstadoRecibo
     {
-        // Pendiente de pago: cuenta como deuda ((int)x.Estado == 0 in the queries).
+        // Pendiente de pago: cuenta como deuda.
         Pendiente = 0,
         PENDIENTE = Pendiente,
         ACTIVO = Pendiente,
@@ -71,8 +71,7 @@ namespace Entidades
         No_Seleccionado = 0,
         Indefinido = No_Seleccionado,
 
-        // (int)x.MedioDePago == 1 in RecibosServices. The cobrador collects from the Red Pagos socios
-        // (Dashboard: "Red Pagos/Cobrador").
+        // The cobrador collects from the Red Pagos socios (Dashboard: "Red Pagos/Cobrador").
         Red_Pagos = 1,
         RED_PAGOS = Red_Pagos,
         PagoRed = Red_Pagos,

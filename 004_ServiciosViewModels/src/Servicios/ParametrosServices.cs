@@ -61,7 +61,7 @@ namespace Servicios
             var parametrosEntity = db.Parametros.First();
             parametrosEntity.DiasDeudaInactivar = model.DiasDeudaInactivar;
             parametrosEntity.InactivarSocios = model.InactivarSocios;
-            parametrosEntity.MontoDeudaInactivar = (double)model.MontoDeudaInactivar;
+            parametrosEntity.MontoDeudaInactivar = model.MontoDeudaInactivar;
 
             db.SaveChanges();
         }

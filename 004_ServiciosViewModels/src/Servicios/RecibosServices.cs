@@ -37,17 +37,17 @@ namespace Servicios
         {
             Parametros parametros = db.Parametros.First();
 
-            int RecibosRedPagosPendientes = db.Reciboes.Count(x => (int)x.Estado == 0 && x is RedPagos);
-            int RecibosOCAPendientes = db.Reciboes.Count(x => (int)x.Estado == 0 && x is OCA);
-            int RecibosVisaPendientes = db.Reciboes.Count(x => (int)x.Estado == 0 && x is Visa);
+            int RecibosRedPagosPendientes = db.Reciboes.Count(x => x.Estado == EstadoRecibo.PENDIENTE && x is RedPagos);
+            int RecibosOCAPendientes = db.Reciboes.Count(x => x.Estado == EstadoRecibo.PENDIENTE && x is OCA);
+            int RecibosVisaPendientes = db.Reciboes.Count(x => x.Estado == EstadoRecibo.PENDIENTE && x is Visa);
             return new DescargarArchivosRecibosVM()
             {
                 UltimaFechaGeneracionArchivoRedPagos = parametros.UltimaFechaGeneracionArchivoRedPagos,
                 UltimaFechaGeneracionArchivoVisa = parametros.UltimaFechaGeneracionArchivoVisa,
                 UltimaFechaGeneracionArchivoOCA = parametros.UltimaFechaGeneracionArchivoOCA,
-                SociosActivosRedPagos = db.Socios.Count(x => (int)x.MedioDePago == 1 && x.Activo),
-                SociosActivosOCA = db.Socios.Count(x => (int)x.MedioDePago == 2 && x.Activo),
-                SociosActivosVisa = db.Socios.Count(x => (int)x.MedioDePago == 3 && x.Activo),
+                SociosActivosRedPagos = db.Socios.Count(x => x.MedioDePago == MediosDePago.RED_PAGOS && x.Activo),
+                SociosActivosOCA = db.Socios.Count(x => x.MedioDePago == MediosDePago.OCA && x.Activo),
+                SociosActivosVisa = db.Socios.Count(x => x.MedioDePago == MediosDePago.VISA && x.Activo),
                 RecibosRedPagosPendientes = RecibosRedPagosPendientes,
                 RecibosOCAPendientes = RecibosOCAPendientes,
                 RecibosVisaPendientes = RecibosVisaPendientes

@@ -106,7 +106,7 @@ namespace Servicios
             }
             if (formaDePagoFiltro != FormaDePago.Todas)
             {
-                socios = socios.Where(x => (int)x.FormaDePago == (int)formaDePagoFiltro);
+                socios = socios.Where(x => x.FormaDePago == formaDePagoFiltro);
                 filtros.FormaDePago = formaDePagoFiltro.ToFriendlyString();
             }
             else
@@ -115,7 +115,7 @@ namespace Servicios
             }
             if (medioDePagoFiltro != MediosDePago.Todos)
             {
-                socios = socios.Where(x => (int)x.MedioDePago == (int)medioDePagoFiltro);
+                socios = socios.Where(x => x.MedioDePago == medioDePagoFiltro);
                 filtros.MediosDePago = medioDePagoFiltro.ToFriendlyString();
             }
             else
