@@ -144,13 +144,13 @@ namespace Servicios.ViewModels
         public int CalcularEdad()
         {
             DateTime dt = DateTime.Now;
-            int edadCalcualda = dt.Year - FechaNacimiento.Year;
+            int edadCalculada = dt.Year - FechaNacimiento.Year;
 
             // se le resta uno en caso de que aun no haya cumplido los años
-            if (dt.Month < FechaNacimiento.Month || (dt.Month == FechaNacimiento.Month && dt.Day < FechaNacimiento.Day)) edadCalcualda--;
+            if (dt.Month < FechaNacimiento.Month || (dt.Month == FechaNacimiento.Month && dt.Day < FechaNacimiento.Day)) edadCalculada--;
 
           
-            return edadCalcualda;
+            return edadCalculada;
         }
 
     }

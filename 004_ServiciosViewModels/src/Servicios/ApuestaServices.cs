@@ -15,8 +15,8 @@ namespace Servicios
         }
         public void Crear(Apuesta apuesta)
         {
-            var fechareward = new FechaRewardServices();
-		 FechaReward fechaActual= fechareward.FechaActual();
+            var fechaRewardServices = new FechaRewardServices();
+		 FechaReward fechaActual= fechaRewardServices.FechaActual();
 	     //Verificar si ya realizo una apuesta. UNA APUESTA POR FECHA
 	        if (db.Apuestas.Any(a => a.Socio.SocioID==apuesta.Socio.SocioID && a.FechaReward.Id == fechaActual.Id))
 	        {

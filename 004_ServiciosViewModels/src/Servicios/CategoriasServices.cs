@@ -37,7 +37,7 @@ namespace Servicios
             foreach (var socio in sociosActivos)
             {
                 var catAnteriorPaga = socio.Categoria.Paga;
-                var isCatAnteriorPaga = catAnteriorPaga;
+                var catNuevaPaga = catAnteriorPaga;
                 var edadEnElMesActual = SociosHelpers.EdadAFinDeMes(socio.FechaNacimiento);
                 socio.DuracionCategoria++;
                 if (socio.CategoriaId == cat_cadete.CategoriaId || socio.CategoriaId == cat_cadete_pago.CategoriaId)
@@ -50,13 +50,13 @@ namespace Servicios
                         socio.DuracionCategoriaBackup = socio.DuracionCategoria;
                         socio.DuracionCategoria = 0;
 
-                        var emailBody = socio.ToOneLineString() + " - CAMBIO AUTOMÁTICO DE CATEGORÍA";
-                        if (categoriaAnteriorId == cat_cadete.CategoriaId) emailBody += ": CADETE -> SUSCRIPTOR ";
-                        else if (categoriaAnteriorId == cat_cadete_pago.CategoriaId) emailBody += ": CADETE CON PAGO -> SUSCRIPTOR ";
-                        emailBody += "(" + userName + ")";
+                        var logMsg = socio.ToOneLineString() + " - CAMBIO AUTOMÁTICO DE CATEGORÍA";
+                        if (categoriaAnteriorId == cat_cadete.CategoriaId) logMsg += ": CADETE -> SUSCRIPTOR ";
+                        else if (categoriaAnteriorId == cat_cadete_pago.CategoriaId) logMsg += ": CADETE CON PAGO -> SUSCRIPTOR ";
+                        logMsg += "(" + userName + ")";
 
-                        LogServices.LogCambiosCategoria(LogLevel.Info, emailBody);
-                        isCatAnteriorPaga = true;
+                        LogServices.LogCambiosCategoria(LogLevel.Info, logMsg);
+                        catNuevaPaga = true;
                     }
                 }
                 else
@@ -69,9 +69,9 @@ namespace Servicios
                         socio.DuracionCategoriaBackup = socio.DuracionCategoria;
                         socio.DuracionCategoria = 0;
 
-                        var emailBody = socio.ToOneLineString() + " - CAMBIO AUTOMÁTICO DE CATEGORÍA: SUSCRIPTOR -> ACTIVO (" + userName + ")";
-                        LogServices.LogCambiosCategoria(LogLevel.Info, emailBody);
-                        isCatAnteriorPaga = true;
+                        var logMsg = socio.ToOneLineString() + " - CAMBIO AUTOMÁTICO DE CATEGORÍA: SUSCRIPTOR -> ACTIVO (" + userName + ")";
+                        LogServices.LogCambiosCategoria(LogLevel.Info, logMsg);
+                        catNuevaPaga = true;
                     }
                 }
                 else
@@ -92,13 +92,13 @@ namespace Servicios
                         };
                         db.NotificacionesVitalicioNuevo.Add(notificacion);
 
-                        var emailBody = socio.ToOneLineString() + " - CAMBIO AUTOMÁTICO DE CATEGORÍA: ACTIVO -> VITALICIO (" + userName + ")";
-                        LogServices.LogCambiosCategoria(LogLevel.Info, emailBody);
-                        isCatAnteriorPaga = false;
+                        var logMsg = socio.ToOneLineString() + " - CAMBIO AUTOMÁTICO DE CATEGORÍA: ACTIVO -> VITALICIO (" + userName + ")";
+                        LogServices.LogCambiosCategoria(LogLevel.Info, logMsg);
+                        catNuevaPaga = false;
                     }
                 }
 
-                if (!catAnteriorPaga && isCatAnteriorPaga)
+                if (!catAnteriorPaga && catNuevaPaga)
                 {
                     if (!socio.UltimoReciboEstaVigente())
                     {

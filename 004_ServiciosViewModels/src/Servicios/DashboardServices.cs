@@ -20,8 +20,8 @@ namespace Servicios
         }
         public DashboardVM getDashboardVM(string userName)
         {
-            var votantesActivos = db.Socios.Where(x => x.Activo);
-            var sociosConSaldo = votantesActivos.Where(y => y.SaldoSocio > 0 && y.Recibos.Any(x => x.Estado == EstadoRecibo.Pendiente || x.Estado == EstadoRecibo.Rebotado)).Select(g => new SocioDashboard
+            var activos = db.Socios.Where(x => x.Activo);
+            var sociosConSaldo = activos.Where(y => y.SaldoSocio > 0 && y.Recibos.Any(x => x.Estado == EstadoRecibo.Pendiente || x.Estado == EstadoRecibo.Rebotado)).Select(g => new SocioDashboard
             {
                 SocioId = g.SocioID,
                 Ci = g.Ci,
@@ -30,21 +30,21 @@ namespace Servicios
             }).ToList();
             var idCatActivo = db.Categorias.First(x => x.Nombre.ToLower() == "activo").CategoriaId;
             int tiempoMinActivoParaSerVitalicio = db.Parametros.First().TiempoMinActivoParaSerVitalicio;
-            var sociosActivosConDeuda = votantesActivos.Where(y => y.CategoriaId == idCatActivo && y.DuracionCategoria >= (tiempoMinActivoParaSerVitalicio * 12)).ToList().Where(x => x.Deuda() != 0).Select(g => new SocioDashboard
+            var sociosActivosConDeuda = activos.Where(y => y.CategoriaId == idCatActivo && y.DuracionCategoria >= (tiempoMinActivoParaSerVitalicio * 12)).ToList().Where(x => x.Deuda() != 0).Select(g => new SocioDashboard
             {
                 SocioId = g.SocioID,
                 Ci = g.Ci,
                 Nombre = g.Nombre + " " + g.Apellido,
                 NroSocio = g.NroSocio
             }).ToList();
-            var votantesActivosSinInfoDePago = votantesActivos.Where(y => y.Categoria.Paga && (y.FormaDePago == FormaDePago.individual || y.MedioDePago == MediosDePago.Indefinido)).Select(g => new SocioDashboard
+            var sociosSinInfoDePago = activos.Where(y => y.Categoria.Paga && (y.FormaDePago == FormaDePago.individual || y.MedioDePago == MediosDePago.Indefinido)).Select(g => new SocioDashboard
             {
                 SocioId = g.SocioID,
                 Ci = g.Ci,
                 Nombre = g.Nombre + " " + g.Apellido,
                 NroSocio = g.NroSocio
             }).ToList();
-            var recibosRebotados = db.Reciboes.Where(y => y.Reboto && y is OCA).Select(g => new ReciboDashboardRebote
+            var recibosRebotadosOCA = db.Reciboes.Where(y => y.Reboto && y is OCA).Select(g => new ReciboDashboardRebote
             {
                 SocioId = g.SocioId,
                 ReciboId = g.ReciboId,
@@ -53,7 +53,7 @@ namespace Servicios
                 Fecha = g.FechaGenerado
             }).ToList();
 
-            var recibosRebotadosX = db.Reciboes.Where(y => y.Reboto && y is Visa).Select(g => new ReciboDashboardRebote
+            var recibosRebotadosVisa = db.Reciboes.Where(y => y.Reboto && y is Visa).Select(g => new ReciboDashboardRebote
             {
                 SocioId = g.SocioId,
                 ReciboId = g.ReciboId,
@@ -87,7 +87,7 @@ namespace Servicios
                 SociosDashboardVitaliciosDeuda = sociosActivosConDeuda,
                 SeCorrioProcesoMensualEsteMes = seGeneroEsteMes,
                 SociosDashboardSaldo = sociosConSaldo,
-                SociosDashboardSinInfoPago = votantesActivosSinInfoDePago,
+                SociosDashboardSinInfoPago = sociosSinInfoDePago,
                 SolicitudesImpresionCarnet = solicitudesCarnet,
                 SociosNuevosVitalicios = notificacionesVitNuevo,
                 DataGraficas = dataGraficas,
@@ -95,8 +95,8 @@ namespace Servicios
             };
             dashboard.ListasRebotes = new Rebotes
             {
-                RecibosDashboardReboteOCA = recibosRebotados,
-                RecibosDashboardReboteVisa = recibosRebotadosX
+                RecibosDashboardReboteOCA = recibosRebotadosOCA,
+                RecibosDashboardReboteVisa = recibosRebotadosVisa
             };
 
             dashboard.OcultarAlertaSociosInactivados = (user.OpcionesDashboard.UltimoOkCantidadSociosInactivos.Month == DateTime.Now.Month
@@ -197,7 +197,7 @@ namespace Servicios
             double aCobrarUltimoMes = ultimoMes.Sum(x => x.Monto);
 
             List<Recibo> ultimoDosMes = recibos.Where(x => x.FechaGenerado > date2 && x.FechaGenerado <= date1).ToList();
-            double aCobrarUltimoosMeses = ultimoDosMes.Sum(x => x.Monto);
+            double aCobrarUltimosDosMeses = ultimoDosMes.Sum(x => x.Monto);
 
             List<Recibo> ultimoTresMes = recibos.Where(x => x.FechaGenerado > date3 && x.FechaGenerado <= date2).ToList();
             double aCobrarUltimoTresMeses = ultimoTresMes.Sum(x => x.Monto);
@@ -211,7 +211,7 @@ namespace Servicios
             var grafica = new List<List<Object>>() {
                 new List<Object>(){ "Franja", "Deuda total" },
                 new List<Object>(){ "0 a 30 días", aCobrarUltimoMes },
-                new List<Object>(){ "30 a  90 días", aCobrarUltimoosMeses},
+                new List<Object>(){ "30 a  90 días", aCobrarUltimosDosMeses},
                 new List<Object>(){ "90 a 180 días", aCobrarUltimoTresMeses },
                 new List<Object>(){ "180 a 360 días", aCobrarUltimoMasMeses},
                 new List<Object>(){ "más de 360 días", aCobrarUltimoAno}};
@@ -255,8 +255,8 @@ namespace Servicios
                     ano--;
                     mes = 12 - i + DateTime.Now.Month;
                 }
-                double sociosEnviados = db.Reciboes.Where(x => x.FechaEfectuado.HasValue && x.FechaEfectuado.Value.Year == ano && x.FechaEfectuado.Value.Month == mes).ToList().Sum(x => x.Monto);
-                var fila = new List<Object>() { GetMes(mes) + "/" + ano.ToString(), sociosEnviados };
+                double cobrado = db.Reciboes.Where(x => x.FechaEfectuado.HasValue && x.FechaEfectuado.Value.Year == ano && x.FechaEfectuado.Value.Month == mes).ToList().Sum(x => x.Monto);
+                var fila = new List<Object>() { GetMes(mes) + "/" + ano.ToString(), cobrado };
 
                 grafica.Add(fila);
             }

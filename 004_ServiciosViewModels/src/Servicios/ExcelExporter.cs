@@ -52,14 +52,14 @@ namespace Servicios
                 colCount = i - 1;
             }
             int j = 2;
-            foreach (var expando in data)
+            foreach (var item in data)
             {
                 int k = 1;
-                if (!(expando is ExpandoObject))
+                if (!(item is ExpandoObject))
                 {
-                    foreach (var propertyInfo in expando.GetType().GetProperties())
+                    foreach (var propertyInfo in item.GetType().GetProperties())
                     {
-                        var value = propertyInfo.GetValue(expando, null);
+                        var value = propertyInfo.GetValue(item, null);
 
                         if (value is bool)
                         {
@@ -92,7 +92,7 @@ namespace Servicios
                 else
                 {
 
-                    foreach (var keyValuePair in (IDictionary<string, object>)expando)
+                    foreach (var keyValuePair in (IDictionary<string, object>)item)
                     {
                         if (keyValuePair.Value is bool)
                         {

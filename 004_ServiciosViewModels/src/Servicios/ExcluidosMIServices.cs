@@ -41,17 +41,17 @@ namespace Servicios
 
 
 
-            var sociosActivosConernta = Db.Socios.Where(x=>  x.Excluido);
-            foreach (var s in sociosActivosConernta)
+            var sociosExcluidos = Db.Socios.Where(x=>  x.Excluido);
+            foreach (var s in sociosExcluidos)
             {
                 s.Excluido= false;
             }
 
             
 
-            var exlcuidosCedula = excluidos.Select(x => x.Cedula);
+            var cedulasExcluidos = excluidos.Select(x => x.Cedula);
             var sociosEncontrados = Db.Socios
-                .Where(x => exlcuidosCedula.Any(e => e.ToLower() == x.Ci.ToLower()));
+                .Where(x => cedulasExcluidos.Any(e => e.ToLower() == x.Ci.ToLower()));
             foreach (var s in sociosEncontrados)
             {
                 s.Excluido = true;
@@ -111,16 +111,16 @@ namespace Servicios
 
             Db.Excluidos.AddRange(excluidos);
 
-            var sociosActivosConernta = Db.Socios.Where(x => x.Excluido);
+            var sociosExcluidos = Db.Socios.Where(x => x.Excluido);
 
-            foreach (var s in sociosActivosConernta)
+            foreach (var s in sociosExcluidos)
             {
                 s.Excluido = false;
             }
 
-            var exlcuidosCedula = excluidos.Select(x => x.Cedula);
+            var cedulasExcluidos = excluidos.Select(x => x.Cedula);
             var sociosEncontrados = Db.Socios
-                .Where(x => exlcuidosCedula.Any(e => e.ToLower() == x.Ci.ToLower()));
+                .Where(x => cedulasExcluidos.Any(e => e.ToLower() == x.Ci.ToLower()));
             foreach (var s in sociosEncontrados)
             {
                 s.Excluido = true;

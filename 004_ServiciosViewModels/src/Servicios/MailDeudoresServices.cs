@@ -423,15 +423,15 @@ namespace Servicios
         private bool MustGenerateMailDeuda(Socio socio, int max, int min)
         {
             //La idea es obtener el recibo más antiguo que se pueda tomar como referencia para generar el rango de días
-            var used = socio.Recibos.Where(x => x.Estado == EstadoRecibo.ACTIVO).OrderBy(x => x.FechaGenerado).FirstOrDefault();
+            var reciboMasAntiguo = socio.Recibos.Where(x => x.Estado == EstadoRecibo.ACTIVO).OrderBy(x => x.FechaGenerado).FirstOrDefault();
 
-            if (used == null)
+            if (reciboMasAntiguo == null)
             {
                 return false;
             }
 
-            int total = (DateTime.Now - used.FechaGenerado).Days;
-            return (total >= min && total <= max);
+            int dias = (DateTime.Now - reciboMasAntiguo.FechaGenerado).Days;
+            return (dias >= min && dias <= max);
         }
 
         /// <summary>
@@ -600,19 +600,19 @@ namespace Servicios
                 Apellido = "Ejemplo"
             };
 
-            var cat = CategoriasServices.GetSuscriptor().Mensual;
+            var cuotaMensual = CategoriasServices.GetSuscriptor().Mensual;
 
-            var thisM = DateTime.Now;
-            var one = thisM.AddMonths(-1);
-            var two = thisM.AddMonths(-2);
-            var three = thisM.AddMonths(-3);
+            var esteMes = DateTime.Now;
+            var haceUnMes = esteMes.AddMonths(-1);
+            var haceDosMeses = esteMes.AddMonths(-2);
+            var haceTresMeses = esteMes.AddMonths(-3);
 
             var recibos = new List<Recibo>
                 {
-                    new Recibo { Ano = thisM.Year, Estado = EstadoRecibo.ACTIVO, FechaGenerado = thisM, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = thisM.Month, Monto = cat },
-                    new Recibo { Ano = one.Year, Estado = EstadoRecibo.ACTIVO, FechaGenerado = one, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = one.Month, Monto = cat },
-                    new Recibo { Ano = two.Year, Estado = EstadoRecibo.PAGO, FechaGenerado = two, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = two.Month, Monto = cat },
-                    new Recibo { Ano = three.Year, Estado = EstadoRecibo.PAGO, FechaGenerado = three, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = three.Month, Monto = cat },
+                    new Recibo { Ano = esteMes.Year, Estado = EstadoRecibo.ACTIVO, FechaGenerado = esteMes, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = esteMes.Month, Monto = cuotaMensual },
+                    new Recibo { Ano = haceUnMes.Year, Estado = EstadoRecibo.ACTIVO, FechaGenerado = haceUnMes, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = haceUnMes.Month, Monto = cuotaMensual },
+                    new Recibo { Ano = haceDosMeses.Year, Estado = EstadoRecibo.PAGO, FechaGenerado = haceDosMeses, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = haceDosMeses.Month, Monto = cuotaMensual },
+                    new Recibo { Ano = haceTresMeses.Year, Estado = EstadoRecibo.PAGO, FechaGenerado = haceTresMeses, FormaDePago = FormaDePago.SuscripcionPorCobrador, Mes = haceTresMeses.Month, Monto = cuotaMensual },
                 };
             socio.Recibos = recibos;
             return socio;

@@ -376,8 +376,8 @@ namespace Servicios
             List<Recibo> recibos = db.Reciboes.Where(x => x.Estado == EstadoRecibo.PENDIENTE && x is Visa && !x.Reboto).ToList();
             if (recibos.Any())
             {
-                List<String> test1 = new List<String>();
-                List<String> test2 = new List<String>();
+                List<String> lineasVisa1 = new List<String>();
+                List<String> lineasVisa2 = new List<String>();
 
                 string tipoDeRegistro1 = "1";
                 string nroCarga = "0000001";
@@ -412,7 +412,7 @@ namespace Servicios
 
                     total += r.Monto;
                     lineasArchivo++;
-                    test1.Add(line1);
+                    lineasVisa1.Add(line1);
                 }
 
                 /* Registro de detalle del archivo a enviar al emisor */
@@ -423,7 +423,7 @@ namespace Servicios
                     cantCuotas + plan + cicloDeVencAloha + AjustarIntToSting(lineasArchivo, 7) +
                     AjustarDoubleToSting(total) + GenerateStringVacio(66));
 
-                test2.Add(line2);
+                lineasVisa2.Add(line2);
 
                 /* Summary */
                 string linea3 = ("T" + entidad + moneda + strFecha + "00000001" +
@@ -431,12 +431,12 @@ namespace Servicios
                                  "0000000000000000000000000000000000000000000000000000" + "AUTOMATICO" +
                                  GenerateStringVacio(16));
 
-                test1.Add(linea3);
-                test2.Add(linea3);
+                lineasVisa1.Add(linea3);
+                lineasVisa2.Add(linea3);
 
                 /* se lo vuelvo a abrir para descargarlo ahora */
-                File.WriteAllLines(path1, test1);
-                File.WriteAllLines(path2, test2);
+                File.WriteAllLines(path1, lineasVisa1);
+                File.WriteAllLines(path2, lineasVisa2);
 
                 f1 = File.ReadAllBytes(path1);
                 f2 = File.ReadAllBytes(path2);
@@ -475,19 +475,19 @@ namespace Servicios
             /* para los recibos */
             if (recibos.Any())
             {
-                List<String> test1 = new List<String>();
+                List<String> lineasRecibos = new List<String>();
 
                 foreach (Recibo r in recibos)
                 {
-                    string numTelefonico = r.Socio.CiTitularTarjeta.Substring(0, r.Socio.CiTitularTarjeta.Length - 1);
-                    string line = (AjustarIntToSting(r.Socio.NroSocio, 50) + AjustarStringToSting(numTelefonico, 10) +
+                    string ciTitularSinDigito = r.Socio.CiTitularTarjeta.Substring(0, r.Socio.CiTitularTarjeta.Length - 1);
+                    string line = (AjustarIntToSting(r.Socio.NroSocio, 50) + AjustarStringToSting(ciTitularSinDigito, 10) +
                         "0858" + AjustarDoubleToStingOCA(r.Monto) + "0" + AjustarIntToSting(r.NroRecibo, 20) +
                         AjustarDoubleToStingOCA(r.Monto) + AjustarDoubleToStingOCA(0));
 
-                    test1.Add(line);
+                    lineasRecibos.Add(line);
                 }
 
-                File.WriteAllLines(pathRecibos, test1, System.Text.Encoding.UTF8);
+                File.WriteAllLines(pathRecibos, lineasRecibos, System.Text.Encoding.UTF8);
 
                 f2 = File.ReadAllBytes(pathRecibos);
             }
@@ -496,7 +496,7 @@ namespace Servicios
             /* para los socios */
             if (sociosList.Any())
             {
-                List<String> test2 = new List<String>();
+                List<String> lineasSocios = new List<String>();
 
                 foreach (Socio s in sociosList)
                 {
@@ -504,16 +504,16 @@ namespace Servicios
                     if (s.telefono != null)
                     { telef = s.telefono; }
 
-                    string numTelefonico = s.CiTitularTarjeta.Substring(0, s.CiTitularTarjeta.Length - 1);
+                    string ciTitularSinDigito = s.CiTitularTarjeta.Substring(0, s.CiTitularTarjeta.Length - 1);
                     string line = (AjustarIntToSting(s.NroSocio, 50) + AjustarStringToStingEspacios(s.NroTarjeta, 18) +
-                        AjustarStringToSting(numTelefonico, 10) + AjustarStringToSting(s.Nombre, 50) +
+                        AjustarStringToSting(ciTitularSinDigito, 10) + AjustarStringToSting(s.Nombre, 50) +
                         AjustarStringToSting(s.Apellido, 50) + AjustarStringToSting(s.Direccion, 100) +
                         AjustarStringToSting(telef, 30) + AjustarStringToSting(s.Ci, 10));
 
-                    test2.Add(line);
+                    lineasSocios.Add(line);
                 }
 
-                File.WriteAllLines(pathSocios, test2, System.Text.Encoding.UTF8);
+                File.WriteAllLines(pathSocios, lineasSocios, System.Text.Encoding.UTF8);
                 f1 = File.ReadAllBytes(pathSocios);
             }
 
@@ -567,7 +567,7 @@ namespace Servicios
                 int count = 1;
                 foreach(var recibo in recibosPorSocio)
                 {
-                    RedPagos4Excel pdf = new RedPagos4Excel()
+                    RedPagos4Excel fila = new RedPagos4Excel()
                     {
                         Ano = recibo.Ano.ToString(),
                         Mes = recibo.Mes.ToString(),
@@ -580,7 +580,7 @@ namespace Servicios
                         FechaInicio = "01/01/" + DateTime.Now.Year.ToString()
                     };
                     count++;
-                    resList.Add(pdf);
+                    resList.Add(fila);
                 }
             }
             return resList;
@@ -1628,8 +1628,8 @@ namespace Servicios
 
             foreach (var r in recibosAMarcarPagados)
             {
-                string logMessage2 = r.ToOneLineString() + " - RECIBO PAGADO CON SALDO A FAVOR (" + userName + ")";
-                LogServices.LogRecibos(NLog.LogLevel.Info, logMessage2);
+                string logMessage = r.ToOneLineString() + " - RECIBO PAGADO CON SALDO A FAVOR (" + userName + ")";
+                LogServices.LogRecibos(NLog.LogLevel.Info, logMessage);
                 _rewardsServices.CrearPagoCuota(r, userName);
             }
 
@@ -1716,11 +1716,11 @@ namespace Servicios
                         cuota *= (parametros.PorcentajeCuotaSocioInterior / 100.0);
                     }
 
-                    Recibo recibo2;
+                    Recibo reciboNuevo;
                     switch (socio.MedioDePago)
                     {
                         case MediosDePago.RED_PAGOS:
-                            recibo2 = new RedPagos()
+                            reciboNuevo = new RedPagos()
                             {
                                 NroRecibo = recibo.NroRecibo,
                                 Estado = EstadoRecibo.PENDIENTE,
@@ -1733,7 +1733,7 @@ namespace Servicios
                             };
                             break;
                         case MediosDePago.OCA:
-                            recibo2 = new OCA()
+                            reciboNuevo = new OCA()
                             {
                                 NroRecibo = recibo.NroRecibo,
                                 Estado = EstadoRecibo.PENDIENTE,
@@ -1747,7 +1747,7 @@ namespace Servicios
 
                             break;
                         case MediosDePago.VISA:
-                            recibo2 = new Visa()
+                            reciboNuevo = new Visa()
                             {
                                 Reboto = false,
                                 NroRecibo = recibo.NroRecibo,
@@ -1761,7 +1761,7 @@ namespace Servicios
                             };
                             break;
                         default:
-                            recibo2 = new Default()
+                            reciboNuevo = new Default()
                             {
                                 NroRecibo = recibo.NroRecibo,
                                 Estado = EstadoRecibo.PENDIENTE,
@@ -1774,7 +1774,7 @@ namespace Servicios
                             };
                             break;
                     }
-                    socio.Recibos.Add(recibo2);
+                    socio.Recibos.Add(reciboNuevo);
 
                     db.Reciboes.Remove(recibo);
 
@@ -1785,8 +1785,8 @@ namespace Servicios
 
                     foreach (var r in recibosAMarcarPagados)
                     {
-                        string logMessage2 = r.ToOneLineString() + " - RECIBO PAGADO CON SALDO A FAVOR (" + userName + ")";
-                        LogServices.LogRecibos(NLog.LogLevel.Info, logMessage2);
+                        string logMessage = r.ToOneLineString() + " - RECIBO PAGADO CON SALDO A FAVOR (" + userName + ")";
+                        LogServices.LogRecibos(NLog.LogLevel.Info, logMessage);
                         _rewardsServices.CrearPagoCuota(r, userName);
                     }
 

@@ -113,10 +113,10 @@ namespace Servicios
 
         public void CrearAccesoPartido(Acceso acceso, string username)
         {
-            var paramCuotaMes = _parametrosServices.Get().AsistenciaPartido;
-            if (paramCuotaMes > 0)
+            var paramAsistenciaPartido = _parametrosServices.Get().AsistenciaPartido;
+            if (paramAsistenciaPartido > 0)
             { 
-                double puntos = paramCuotaMes * acceso.Fecha.MultiplicadorPuntos;
+                double puntos = paramAsistenciaPartido * acceso.Fecha.MultiplicadorPuntos;
                 int rounded = (int) Math.Round(puntos, 0, MidpointRounding.AwayFromZero);
 
                 var agregarRewards = new Premio

@@ -64,11 +64,10 @@ namespace Servicios
                 return false;
             }
             long number = 0;
-            bool parsed = long.TryParse(nro, out number);
-            if (parsed)
+            if (long.TryParse(nro, out number))
             {
-                string number1 = nro.Substring(0, 7);
-                return number1 == "5898920" || number1 == "5429910";
+                string prefijo = nro.Substring(0, 7);
+                return prefijo == "5898920" || prefijo == "5429910";
             }
             return false;
         }
@@ -452,7 +451,7 @@ namespace Servicios
                 string logMsgPlain = socio.ToOneLineString() + " - EDITADO DE SALDO: " + socio.SaldoSocio.ToString() + " -> " + model.Saldo.ToString() + " (" + userName + ")";
                 socio.SaldoSocio = model.Saldo;
                 List<Recibo> pagados;
-                int retFac = socio.PagarFacturasConSaldoAFavor(userName, out pagados);
+                int cantRecibosPagados = socio.PagarFacturasConSaldoAFavor(userName, out pagados);
                 db.SaveChanges();
                 LogServices.LogEditSocios(NLog.LogLevel.Info, logMsgPlain);
                 foreach (var pagado in pagados)
@@ -461,7 +460,7 @@ namespace Servicios
                     LogServices.LogRecibos(NLog.LogLevel.Info, logMsgReciboPlain);
                     _rewardsServices.CrearPagoCuota(pagado, userName);
                 }
-                return retFac;
+                return cantRecibosPagados;
             }
             return -1;
         }
@@ -563,14 +562,14 @@ namespace Servicios
             LocalReport report = new LocalReport();
             report.ReportPath = rdlcPath;
 
-            IQueryable<Socio> socio = db.Socios.Where(x => x.SocioID == socioId);
-            Socio taux = socio.First();
+            IQueryable<Socio> socios = db.Socios.Where(x => x.SocioID == socioId);
+            Socio socio = socios.First();
 
-            name = string.Format("Carnet - {0}", taux.Ci);
+            name = string.Format("Carnet - {0}", socio.Ci);
 
             List<CarnetPdf> carnet = new List<CarnetPdf>()
                 {
-                    new CarnetPdf(taux)
+                    new CarnetPdf(socio)
                 };
 
             System.Security.PermissionSet ps = new System.Security.PermissionSet(System.Security.Permissions.PermissionState.Unrestricted);
