@@ -148,24 +148,24 @@ namespace Servicios
             foreach (var socio in sociosActivos)
             {
                 var fecha = socio.Recibos.Where(x => x.Estado == EstadoRecibo.Pendiente).OrderBy(x => x.FechaGenerado).First().FechaGenerado;
-                var date1 = DateTime.Now.AddDays(-30);
-                var date2 = DateTime.Now.AddDays(-90);
-                var date3 = DateTime.Now.AddDays(-180);
-                var date4 = DateTime.Now.AddDays(-360);
+                var date30Dias = DateTime.Now.AddDays(-30);
+                var date90Dias = DateTime.Now.AddDays(-90);
+                var date180Dias = DateTime.Now.AddDays(-180);
+                var date360Dias = DateTime.Now.AddDays(-360);
 
-                if (fecha > date1)
+                if (fecha > date30Dias)
                 {
                     deuda1_30++;
                 }
-                else if (fecha > date2)
+                else if (fecha > date90Dias)
                 {
                     deuda31_90++;
                 }
-                else if (fecha > date3)
+                else if (fecha > date180Dias)
                 {
                     deuda91_180++;
                 }
-                else if (fecha > date4)
+                else if (fecha > date360Dias)
                 {
                     deuda181_360++;
                 }
@@ -188,24 +188,24 @@ namespace Servicios
         public List<List<Object>> GetGraphDataDeuda()
         {
             var recibos = db.Reciboes.Where(x => x.Estado == EstadoRecibo.Pendiente);
-            var date1 = DateTime.Now.AddDays(-30);
-            var date2 = DateTime.Now.AddDays(-90);
-            var date3 = DateTime.Now.AddDays(-180);
-            var date4 = DateTime.Now.AddDays(-360);
+            var date30Dias = DateTime.Now.AddDays(-30);
+            var date90Dias = DateTime.Now.AddDays(-90);
+            var date180Dias = DateTime.Now.AddDays(-180);
+            var date360Dias = DateTime.Now.AddDays(-360);
 
-            List<Recibo> ultimoMes = recibos.Where(x => x.FechaGenerado > date1).ToList();
+            List<Recibo> ultimoMes = recibos.Where(x => x.FechaGenerado > date30Dias).ToList();
             double aCobrarUltimoMes = ultimoMes.Sum(x => x.Monto);
 
-            List<Recibo> ultimoDosMes = recibos.Where(x => x.FechaGenerado > date2 && x.FechaGenerado <= date1).ToList();
+            List<Recibo> ultimoDosMes = recibos.Where(x => x.FechaGenerado > date90Dias && x.FechaGenerado <= date30Dias).ToList();
             double aCobrarUltimosDosMeses = ultimoDosMes.Sum(x => x.Monto);
 
-            List<Recibo> ultimoTresMes = recibos.Where(x => x.FechaGenerado > date3 && x.FechaGenerado <= date2).ToList();
+            List<Recibo> ultimoTresMes = recibos.Where(x => x.FechaGenerado > date180Dias && x.FechaGenerado <= date90Dias).ToList();
             double aCobrarUltimoTresMeses = ultimoTresMes.Sum(x => x.Monto);
 
-            List<Recibo> ultimoMasMes = recibos.Where(x => x.FechaGenerado > date4 && x.FechaGenerado <= date3).ToList();
+            List<Recibo> ultimoMasMes = recibos.Where(x => x.FechaGenerado > date360Dias && x.FechaGenerado <= date180Dias).ToList();
             double aCobrarUltimoMasMeses = ultimoMasMes.Sum(x => x.Monto);
 
-            List<Recibo> ultimoAno = recibos.Where(x => x.FechaGenerado <= date4).ToList();
+            List<Recibo> ultimoAno = recibos.Where(x => x.FechaGenerado <= date360Dias).ToList();
             double aCobrarUltimoAno = ultimoAno.Sum(x => x.Monto);
 
             var grafica = new List<List<Object>>() {
